@@ -1,0 +1,12 @@
+namespace FrameGenManagerNext.Domain.Settings;
+
+public enum AppLanguage
+{
+    /// <summary>
+    /// ChineseSimplified is the first member, so it is the default, not System.
+    /// </summary>
+    ChineseSimplified,
+    English,
+    /// <summary>Follow the OS UI culture.</summary>
+    System
+}
