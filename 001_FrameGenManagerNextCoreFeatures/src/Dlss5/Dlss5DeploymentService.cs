@@ -39,7 +39,7 @@ public sealed class Dlss5DeploymentService(
         if (requireKnown && api == GraphicsApi.Unknown)
         {
             return Result<GraphicsApi>.Fail(new AppError(
-                ErrorCode.NotImplemented,
+                ErrorCode.InvalidArgument,
                 "The graphics API could not be detected; pass a game EXE with a recognizable API."));
         }
 
@@ -73,7 +73,7 @@ public sealed class Dlss5DeploymentService(
         PackLocation? location = await packs.FindAsync(PackId, cancellationToken);
         if (location is null)
         {
-            return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackMissing, ("pack", PackId)));
+            return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackNotFound, ("pack", PackId)));
         }
 
         var files = new List<DeploymentFilePlan>();
@@ -85,7 +85,7 @@ public sealed class Dlss5DeploymentService(
             if (source.IsFailure || !File.Exists(source.Value))
             {
                 return Result<DeploymentPlan>.Fail(AppError.Create(
-                    ErrorCode.PackCorrupt,
+                    ErrorCode.PackInvalid,
                     ("pack", PackId),
                     ("file", file.Source),
                     ("reason", "source file is missing")));
@@ -97,7 +97,7 @@ public sealed class Dlss5DeploymentService(
             if (file.Size is null || info.Length != file.Size.Value || string.IsNullOrWhiteSpace(file.Sha256))
             {
                 return Result<DeploymentPlan>.Fail(AppError.Create(
-                    ErrorCode.PackCorrupt,
+                    ErrorCode.PackInvalid,
                     ("pack", PackId),
                     ("file", file.Source),
                     ("reason", "source metadata does not match the manifest")));
@@ -134,7 +134,7 @@ public sealed class Dlss5DeploymentService(
         if (step?.Arguments is null)
         {
             return Result<InstallerInfo>.Fail(new AppError(
-                ErrorCode.PackCorrupt,
+                ErrorCode.PackInvalid,
                 "pack has no runInstaller step"));
         }
 
@@ -143,13 +143,13 @@ public sealed class Dlss5DeploymentService(
         if (!arguments.TryGetValue("source", out string? source) || string.IsNullOrWhiteSpace(source) ||
             !arguments.TryGetValue("sha256", out string? expectedHash) || string.IsNullOrWhiteSpace(expectedHash))
         {
-            return Result<InstallerInfo>.Fail(new AppError(ErrorCode.PackCorrupt, "installer step is incomplete"));
+            return Result<InstallerInfo>.Fail(new AppError(ErrorCode.PackInvalid, "installer step is incomplete"));
         }
 
         Result<string> path = SafePath.CombineUnderRoot(location.PayloadDirectory, source);
         if (path.IsFailure || !File.Exists(path.Value))
         {
-            return Result<InstallerInfo>.Fail(new AppError(ErrorCode.PackCorrupt, "installer file is missing"));
+            return Result<InstallerInfo>.Fail(new AppError(ErrorCode.PackInvalid, "installer file is missing"));
         }
 
         // The whole installer is read into memory to hash it; the comparison ignores case, so
@@ -203,7 +203,7 @@ public sealed class Dlss5DeploymentService(
                 Dlss5ProxyCatalog.ArgumentFor(requested) is not { } proxyArgument)
             {
                 return Result<Dlss5Report>.Fail(AppError.Create(
-                    ErrorCode.NotImplemented,
+                    ErrorCode.InvalidArgument,
                     ("proxy", requested),
                     ("api", api.Value.ToString())));
             }
@@ -223,7 +223,7 @@ public sealed class Dlss5DeploymentService(
         PackLocation? location = await packs.FindAsync(PackId, cancellationToken);
         if (location is null)
         {
-            return Result<Dlss5Report>.Fail(AppError.Create(ErrorCode.PackMissing, ("pack", PackId)));
+            return Result<Dlss5Report>.Fail(AppError.Create(ErrorCode.PackNotFound, ("pack", PackId)));
         }
 
         PackValidationResult validation = AssetPackValidator.ValidateSchema(location.Pack, AppInfo.Version);
@@ -232,7 +232,7 @@ public sealed class Dlss5DeploymentService(
             string reason = string.Join("; ", validation.Errors.Select(
                 static error => $"{error.Code} {error.Path}: {error.Message}"));
             return Result<Dlss5Report>.Fail(AppError.Create(
-                ErrorCode.PackCorrupt,
+                ErrorCode.PackInvalid,
                 ("pack", PackId),
                 ("reason", reason)));
         }
@@ -248,7 +248,7 @@ public sealed class Dlss5DeploymentService(
         if (ScanTarget(plan.Value.TargetDirectory).LegacyRenoDx)
         {
             return Result<Dlss5Report>.Fail(AppError.Create(
-                ErrorCode.VerificationFailed,
+                ErrorCode.LegacyInstallPresent,
                 ("target", plan.Value.TargetDirectory),
                 ("reason", "legacy RenoDX files must be removed before installing the GITC pack")));
         }
@@ -399,7 +399,7 @@ public sealed class Dlss5DeploymentService(
                 run.StandardOutput,
                 run.StandardError);
             return Result<string>.Fail(AppError.Create(
-                ErrorCode.InstallFailed,
+                ErrorCode.InstallerFailed,
                 ("api", apiArgument),
                 ("exitCode", run.ExitCode.ToString(CultureInfo.InvariantCulture)),
                 ("timedOut", run.TimedOut.ToString()),
@@ -424,12 +424,12 @@ public sealed class Dlss5DeploymentService(
         }
         catch (ArgumentOutOfRangeException error)
         {
-            return Result.Fail(new AppError(ErrorCode.NotImplemented, error.Message));
+            return Result.Fail(new AppError(ErrorCode.InvalidArgument, error.Message));
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             return Result.Fail(new AppError(
-                error is UnauthorizedAccessException ? ErrorCode.Unauthorized : ErrorCode.PathResolutionFailed,
+                error is UnauthorizedAccessException ? ErrorCode.AccessDenied : ErrorCode.FileLocked,
                 error.Message));
         }
     }
@@ -677,7 +677,7 @@ public sealed class Dlss5DeploymentService(
         if (await IsEmptyDlss5TargetAsync(targetDirectory, cancellationToken))
         {
             return Result<Dlss5Inspection>.Ok(new Dlss5Inspection(
-                DeploymentState.NotInstalled,
+                DeploymentState.NotDeployed,
                 api.Value,
                 false,
                 null,
@@ -1112,7 +1112,7 @@ public sealed class Dlss5DeploymentService(
         // missing manifest is tolerated because a folder can hold ReShade or leftovers without
         // ever having had a deployment recorded.
         Result<RestoreReport> restore = await engine.RestoreAsync(FamilyId, target, progress, cancellationToken);
-        if (restore.IsFailure && restore.Error.Code != ErrorCode.ManifestNotFound)
+        if (restore.IsFailure && restore.Error.Code != ErrorCode.ManifestMissing)
         {
             return Result<Dlss5UninstallReport>.Fail(restore.Error);
         }

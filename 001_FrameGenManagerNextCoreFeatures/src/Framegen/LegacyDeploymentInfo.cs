@@ -5,7 +5,7 @@ namespace FrameGenManagerNext.Core.Features.Framegen;
 /// </summary>
 public sealed record LegacyDeploymentInfo(
     string ManifestPath,
-    string ProxyName,
+    string? ProxyName,
     bool Installing,
     IReadOnlyList<LegacyDeployedFile> Files)
 {

@@ -10,10 +10,10 @@ public interface ISmoothMotionDeploymentService
     /// the batch GetStatesAsync.
     /// </summary>
     Task<Result<SmoothMotionInspection>> InspectAsync(string game, string targetDirectory, string? exePath, CancellationToken cancellationToken, SmoothMotionSettingState? knownSetting = null);
-    Task<Result<SmoothMotionReport>> EnableAsync(string game, string targetDirectory, string? exePath, IProgress<DeploymentProgress> progress, CancellationToken cancellationToken);
+    Task<Result<SmoothMotionReport>> EnableAsync(string game, string targetDirectory, string? exePath, IProgress<DeploymentProgress>? progress, CancellationToken cancellationToken);
     /// <summary>
     /// Disable reports no progress, unlike enable and restore.
     /// </summary>
     Task<Result<SmoothMotionChangeResult>> DisableAsync(string game, string targetDirectory, string? exePath, CancellationToken cancellationToken);
-    Task<Result<SmoothMotionRestoreReport>> RestoreAsync(string game, string targetDirectory, string? exePath, IProgress<DeploymentProgress> progress, CancellationToken cancellationToken);
+    Task<Result<SmoothMotionRestoreReport>> RestoreAsync(string game, string targetDirectory, string? exePath, IProgress<DeploymentProgress>? progress, CancellationToken cancellationToken);
 }

@@ -95,7 +95,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         var manifest = await _engine.LoadManifestAsync("framegen", targetDirectory, cancellationToken).ConfigureAwait(false);
         if (manifest is not null && manifest.State is not (DeploymentManifestState.Restored or DeploymentManifestState.RolledBack))
         {
-            return Result<SmoothMotionReport>.Fail(AppError.Create(ErrorCode.SmoothMotionConflict,
+            return Result<SmoothMotionReport>.Fail(AppError.Create(ErrorCode.Conflict,
                 ("target", targetDirectory), ("reason", "frame generation is deployed for this game; restore it before enabling Smooth Motion")));
         }
         var plan = await BuildPlanAsync(route.Value.Route, route.Value.PackId, targetDirectory, cancellationToken).ConfigureAwait(false);
@@ -120,7 +120,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
             // deployed while the setting stays off. The result of the restore is ignored, and the
             // NVAPI error is what gets reported.
             await _engine.RestoreAsync(FamilyId, targetDirectory, null, CancellationToken.None, null, false).ConfigureAwait(false);
-            return Result<SmoothMotionReport>.Fail(new AppError(ErrorCode.NvApiSmoothMotionFailed, setting.Message));
+            return Result<SmoothMotionReport>.Fail(new AppError(ErrorCode.NvApiCallFailed, setting.Message));
         }
         return Result<SmoothMotionReport>.Ok(new SmoothMotionReport(deployment.Value, setting, "Smooth Motion enabled."));
     }
@@ -132,7 +132,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         var setting = await _nvapi.SetAsync(game, targetDirectory, exePath, false, cancellationToken).ConfigureAwait(false);
         if (!setting.Ok)
         {
-            return Result<SmoothMotionChangeResult>.Fail(new AppError(ErrorCode.NvApiSmoothMotionFailed, setting.Message));
+            return Result<SmoothMotionChangeResult>.Fail(new AppError(ErrorCode.NvApiCallFailed, setting.Message));
         }
 
         var restore = await _engine.RestoreAsync(FamilyId, targetDirectory, null, cancellationToken, null, false).ConfigureAwait(false);
@@ -176,8 +176,8 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         // A conflict or nothing being removed is an expected outcome here. Other errors are only
         // logged because the disable itself has already succeeded.
         var cleanFailed = sm.IsFailure
-            && sm.Error!.Code != ErrorCode.SmoothMotionConflict
-            && sm.Error.Code != ErrorCode.CleanupNothingRemoved;
+            && sm.Error!.Code != ErrorCode.Conflict
+            && sm.Error.Code != ErrorCode.NothingToUninstall;
         if (cleanFailed)
         {
             Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_logger, "Could not clean unrecorded Smooth Motion components: {Code} {Reason}", sm.Error!.Code, sm.Error.Diagnostic);
@@ -192,7 +192,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         var files = await _engine.RestoreAsync(FamilyId, targetDirectory, progress, cancellationToken, null, false).ConfigureAwait(false);
         if (!setting.Ok)
         {
-            return Result<SmoothMotionRestoreReport>.Fail(new AppError(ErrorCode.NvApiSmoothMotionFailed, setting.Message));
+            return Result<SmoothMotionRestoreReport>.Fail(new AppError(ErrorCode.NvApiCallFailed, setting.Message));
         }
         if (files.IsFailure)
         {
@@ -210,7 +210,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
     }
 
     /// <summary>
-    /// RtxTwenty maps to the RTX 20 pack, and every other allowed route maps to the RTX 30 pack. On
+    /// Sm75 maps to the RTX 20 pack, and every other allowed route maps to the RTX 30 pack. On
     /// failure PackId is unset, which is why callers check IsFailure before using it.
     /// </summary>
     private async Task<Result<(GpuRoute Route, string? PackId)>> ResolveRouteAsync(CancellationToken cancellationToken)
@@ -219,11 +219,11 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         var gate = GpuCompatibility.EvaluateSmoothMotion(gpu.Route, gpu.DriverVersion);
         return gate switch
         {
-            GpuFeatureGate.Allowed => Result<(GpuRoute, string?)>.Ok((gpu.Route, gpu.Route == GpuRoute.RtxTwenty ? Rtx20PackId : Rtx30PackId)),
+            GpuFeatureGate.Supported => Result<(GpuRoute, string?)>.Ok((gpu.Route, gpu.Route == GpuRoute.Sm75 ? Rtx20PackId : Rtx30PackId)),
             GpuFeatureGate.DriverTooOld => Result<(GpuRoute, string?)>.Fail(AppError.Create(ErrorCode.DriverTooOld, ("route", gpu.Route.ToString()), ("driver", gpu.DriverVersion ?? "unknown"))),
-            GpuFeatureGate.UnknownGpu => Result<(GpuRoute, string?)>.Fail(AppError.Create(ErrorCode.GpuNotRecognized, ("route", gpu.Route.ToString()))),
-            GpuFeatureGate.UnsupportedGpu => Result<(GpuRoute, string?)>.Fail(AppError.Create(ErrorCode.GpuRouteWrongForPack, ("route", gpu.Route.ToString()))),
-            _ => Result<(GpuRoute, string?)>.Fail(AppError.Create(ErrorCode.GpuRouteWrongForPack, ("route", gpu.Route.ToString()), ("driver", gpu.DriverVersion ?? "unknown"), ("reason", "Smooth Motion requires a recognized RTX 20/30 GPU and driver 616.64 or newer")))
+            GpuFeatureGate.Unknown => Result<(GpuRoute, string?)>.Fail(AppError.Create(ErrorCode.GpuUnsupported, ("route", gpu.Route.ToString()))),
+            GpuFeatureGate.GpuNotSupported => Result<(GpuRoute, string?)>.Fail(AppError.Create(ErrorCode.GpuUnsupported, ("route", gpu.Route.ToString()))),
+            _ => Result<(GpuRoute, string?)>.Fail(AppError.Create(ErrorCode.GpuUnsupported, ("route", gpu.Route.ToString()), ("driver", gpu.DriverVersion ?? "unknown"), ("reason", "Smooth Motion requires a recognized RTX 20/30 GPU and driver 616.64 or newer")))
         };
     }
 
@@ -231,7 +231,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
     {
         if (string.IsNullOrWhiteSpace(targetDirectory))
         {
-            return Result<DeploymentPlan>.Fail(new AppError(ErrorCode.NonexistentTargetPath, "target directory is empty"));
+            return Result<DeploymentPlan>.Fail(new AppError(ErrorCode.InvalidPath, "target directory is empty"));
         }
         string target;
         try
@@ -242,24 +242,24 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
-            return Result<DeploymentPlan>.Fail(new AppError(ErrorCode.NonexistentTargetPath, ex.Message));
+            return Result<DeploymentPlan>.Fail(new AppError(ErrorCode.InvalidPath, ex.Message));
         }
         if (SafePath.IsProtectedSystemDirectory(target))
         {
-            return Result<DeploymentPlan>.Fail(new AppError(ErrorCode.WindowsDirectoryTarget, target));
+            return Result<DeploymentPlan>.Fail(new AppError(ErrorCode.ProtectedPath, target));
         }
         // packId is non-null here because the plan is built only from a successful route, and that
         // route always sets it.
         var location = await _packs.FindAsync(packId!, cancellationToken).ConfigureAwait(false);
         if (location is null)
         {
-            return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackMissingFile, ("pack", packId!)));
+            return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackNotFound, ("pack", packId!)));
         }
         var validation = AssetPackValidator.ValidateSchema(location.Pack, FrameGenManagerNext.Domain.AppInfo.Version);
         if (!validation.IsValid)
         {
             var reason = string.Join("; ", validation.Errors.Select(error => $"{error.Code} {error.Path}: {error.Message}"));
-            return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackSchemaInvalid, ("pack", packId!), ("reason", reason)));
+            return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackInvalid, ("pack", packId!), ("reason", reason)));
         }
         var files = new List<DeploymentFilePlan>();
         foreach (var packFile in location.Pack.Files)
@@ -269,14 +269,14 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
             var source = SafePath.CombineUnderRoot(location.PayloadDirectory, packFile.Source);
             if (source.IsFailure || !File.Exists(source.Value))
             {
-                return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackSchemaInvalid, ("pack", packId!), ("file", packFile.Source), ("reason", "source file is missing")));
+                return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackInvalid, ("pack", packId!), ("file", packFile.Source), ("reason", "source file is missing")));
             }
             var info = new FileInfo(source.Value);
             // Each file needs a declared size that matches what is on disk, plus a non-blank hash.
             // The hash is passed along so the engine can check it during the copy.
             if (!packFile.Size.HasValue || info.Length != packFile.Size.Value || string.IsNullOrWhiteSpace(packFile.Sha256))
             {
-                return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackSchemaInvalid, ("pack", packId!), ("file", packFile.Source), ("reason", "source metadata does not match the manifest")));
+                return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackInvalid, ("pack", packId!), ("file", packFile.Source), ("reason", "source metadata does not match the manifest")));
             }
             files.Add(new DeploymentFilePlan(packFile.Target, source.Value, null, packFile.Sha256, packFile.Size.Value, packFile.Role));
         }

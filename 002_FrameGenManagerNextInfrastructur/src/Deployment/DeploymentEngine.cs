@@ -43,7 +43,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
         TargetLock? targetLock = TargetLock.TryAcquire(lockDirectory, familyId, targetResult.Value!);
         if (targetLock is null)
         {
-            return Result<RestoreReport>.Fail(AppError.Create(ErrorCode.IoFailure, new ValueTuple<string, string>("target", targetResult.Value!), new ValueTuple<string, string>("reason", "another operation is already running")));
+            return Result<RestoreReport>.Fail(AppError.Create(ErrorCode.FileLocked, new ValueTuple<string, string>("target", targetResult.Value!), new ValueTuple<string, string>("reason", "another operation is already running")));
         }
 
         // The per-target lock is held for the whole restore so a concurrent operation cannot
@@ -265,14 +265,14 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             SweepOwnedDirectories(ownedDirectories, targetResult.Value!, protectedPaths, warnings);
             List<string> leftovers = CollectLeftovers(manifest, targetResult.Value!);
             // The manifest is marked Restored only if every file was handled and no unknown files
-            // remain; otherwise Failed, so a later restore can retry.
-            DeploymentManifestState finalState = ((conflicts == 0 && leftovers.Count == 0) ? DeploymentManifestState.Restored : DeploymentManifestState.Failed);
+            // remain; otherwise Partial, so a later restore can retry.
+            DeploymentManifestState finalState = ((conflicts == 0 && leftovers.Count == 0) ? DeploymentManifestState.Restored : DeploymentManifestState.Partial);
             DeploymentManifest rolledBack = CreateManifest(manifest, targetResult.Value!, finalState);
             await _backups.SaveManifestAsync(rolledBack, cancellationToken);
             progress?.Report(new DeploymentProgress("done", string.Empty, manifest.Files.Count, manifest.Files.Count));
             return Result<RestoreReport>.Ok(new RestoreReport(
-                Restored: restored,
-                Removed: removed,
+                RestoredFiles: restored,
+                RemovedFiles: removed,
                 Conflicts: conflicts,
                 Leftovers: leftovers,
                 Warnings: warnings,
@@ -326,7 +326,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
             _logger.LogWarning(ex, "Could not discard deployment backup at {Path}", backupDirectory);
-            return Task.FromResult(Result.Fail(new AppError((ex is UnauthorizedAccessException) ? ErrorCode.PermissionDenied : ErrorCode.IoFailure, ex.Message)));
+            return Task.FromResult(Result.Fail(new AppError((ex is UnauthorizedAccessException) ? ErrorCode.AccessDenied : ErrorCode.FileLocked, ex.Message)));
         }
     }
 
@@ -568,7 +568,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                         leftovers.Add(relative);
                     }
                     // The scan stops at 20 entries to keep the report short; the state is already
-                    // Failed once any leftover is found.
+                    // Partial once any leftover is found.
                     if (leftovers.Count >= 20)
                     {
                         return leftovers;
@@ -613,7 +613,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
         }
         if (SafePath.IsProtectedSystemDirectory(full))
         {
-            return Result<string>.Fail(AppError.Create(ErrorCode.PathProtected, new ValueTuple<string, string>("target", full)));
+            return Result<string>.Fail(AppError.Create(ErrorCode.ProtectedPath, new ValueTuple<string, string>("target", full)));
         }
         return Result<string>.Ok(full);
     }
@@ -622,7 +622,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
     {
         if (string.IsNullOrWhiteSpace(plan.FamilyId) || string.IsNullOrWhiteSpace(plan.PackId) || string.IsNullOrWhiteSpace(plan.PackVersion) || plan.Files is null || plan.Files.Count == 0)
         {
-            return Result.Fail(new AppError(ErrorCode.InvalidRequest, "deployment plan is incomplete"));
+            return Result.Fail(new AppError(ErrorCode.InvalidArgument, "deployment plan is incomplete"));
         }
         // The plan must target the same resolved folder the caller passed, compared without case.
         if (!string.Equals(Path.GetFullPath(plan.TargetDirectory), targetDirectory, StringComparison.OrdinalIgnoreCase))
@@ -641,11 +641,11 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             // separators collide.
             if (!seen.Add(relative))
             {
-                return Result.Fail(AppError.Create(ErrorCode.DeploymentConflict, new ValueTuple<string, string>("path", relative), new ValueTuple<string, string>("reason", "duplicate target path")));
+                return Result.Fail(AppError.Create(ErrorCode.Conflict, new ValueTuple<string, string>("path", relative), new ValueTuple<string, string>("reason", "duplicate target path")));
             }
             if (!IsValidSha256(file.Sha256) || file.Size < 0)
             {
-                return Result.Fail(new AppError(ErrorCode.InvalidRequest, "file hash or size is invalid"));
+                return Result.Fail(new AppError(ErrorCode.InvalidArgument, "file hash or size is invalid"));
             }
             bool hasSource = file.SourcePath != null;
             bool hasContent = file.Content != null;
@@ -653,24 +653,24 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             // rejected.
             if (hasSource == hasContent)
             {
-                return Result.Fail(new AppError(ErrorCode.InvalidRequest, "file must have exactly one of source path or content"));
+                return Result.Fail(new AppError(ErrorCode.InvalidArgument, "file must have exactly one of source path or content"));
             }
             if (file.SourcePath != null)
             {
                 if (!File.Exists(file.SourcePath))
                 {
-                    return Result.Fail(AppError.Create(ErrorCode.SourceMissing, new ValueTuple<string, string>("file", file.SourcePath), new ValueTuple<string, string>("reason", "source file is missing")));
+                    return Result.Fail(AppError.Create(ErrorCode.AssetMissing, new ValueTuple<string, string>("file", file.SourcePath), new ValueTuple<string, string>("reason", "source file is missing")));
                 }
                 // Size is checked here cheaply; the hash itself is verified separately against the
                 // planned value.
                 if (new FileInfo(file.SourcePath).Length != file.Size)
                 {
-                    return Result.Fail(AppError.Create(ErrorCode.SourceMissing, new ValueTuple<string, string>("file", file.SourcePath), new ValueTuple<string, string>("reason", "source size does not match the plan")));
+                    return Result.Fail(AppError.Create(ErrorCode.AssetMissing, new ValueTuple<string, string>("file", file.SourcePath), new ValueTuple<string, string>("reason", "source size does not match the plan")));
                 }
             }
             else if (file.Content!.Length != file.Size)
             {
-                return Result.Fail(new AppError(ErrorCode.InvalidRequest, "content size does not match the plan"));
+                return Result.Fail(new AppError(ErrorCode.InvalidArgument, "content size does not match the plan"));
             }
         }
         return Result.Ok();
@@ -683,20 +683,20 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             string sourceHash = await HashFileAsync(file.SourcePath, cancellationToken);
             if (!string.Equals(sourceHash, file.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                return Result.Fail(AppError.Create(ErrorCode.VerificationFailed, new ValueTuple<string, string>("file", file.SourcePath)));
+                return Result.Fail(AppError.Create(ErrorCode.PackHashMismatch, new ValueTuple<string, string>("file", file.SourcePath)));
             }
             return Result.Ok();
         }
         if (file.Content is null)
         {
-            return Result.Fail(new AppError(ErrorCode.InvalidRequest, "file has no content"));
+            return Result.Fail(new AppError(ErrorCode.InvalidArgument, "file has no content"));
         }
         // Hashes are lowercase hex, e.g. 32 bytes give 64 characters; comparisons ignore case
         // anyway.
         string contentHash = Convert.ToHexString(SHA256.HashData(file.Content)).ToLowerInvariant();
         if (!string.Equals(contentHash, file.Sha256, StringComparison.OrdinalIgnoreCase))
         {
-            return Result.Fail(new AppError(ErrorCode.VerificationFailed, "generated content hash mismatch"));
+            return Result.Fail(new AppError(ErrorCode.PackHashMismatch, "generated content hash mismatch"));
         }
         return Result.Ok();
     }
@@ -712,7 +712,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
 
     private static AppError MapIoError(Exception exception, string targetDirectory)
     {
-        return AppError.Create((exception is UnauthorizedAccessException) ? ErrorCode.PermissionDenied : ErrorCode.IoFailure, new ValueTuple<string, string>("target", targetDirectory), new ValueTuple<string, string>("reason", exception.Message));
+        return AppError.Create((exception is UnauthorizedAccessException) ? ErrorCode.AccessDenied : ErrorCode.FileLocked, new ValueTuple<string, string>("target", targetDirectory), new ValueTuple<string, string>("reason", exception.Message));
     }
 
     private static string? NormalizeRelative(string? relativePath)

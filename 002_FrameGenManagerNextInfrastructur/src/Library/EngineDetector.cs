@@ -21,7 +21,7 @@ public static class EngineDetector
         var exe = Path.GetFileNameWithoutExtension(exePath ?? string.Empty);
         return !string.IsNullOrWhiteSpace(exe) && MtFrameworkExecutables.Contains(exe, StringComparer.OrdinalIgnoreCase)
             ? GameEngine.MtFramework
-            : GameEngine.Other;
+            : GameEngine.Unknown;
     }
 
     /// <summary>

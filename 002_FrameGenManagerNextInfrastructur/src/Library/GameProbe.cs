@@ -92,7 +92,7 @@ public sealed class GameProbe(ILogger<GameProbe> logger) : IGameProbe
             gameDirectory,
             graphicsApi,
             candidate.AppId,
-            ManuallyPinned: false,
+            IsManual: false,
             Engine: engine);
     }
 
@@ -130,7 +130,7 @@ public sealed class GameProbe(ILogger<GameProbe> logger) : IGameProbe
             gameDirectory,
             DetectApi(fullPath),
             AppId: null,
-            ManuallyPinned: true,
+            IsManual: true,
             Engine: EngineDetector.Detect(gameDirectory, gameDirectory, fullPath));
     }
 
@@ -303,7 +303,7 @@ public sealed class GameProbe(ILogger<GameProbe> logger) : IGameProbe
 
         if (File.Exists(Path.Combine(directory, "D3D12Core.dll")))
         {
-            return GraphicsApi.Dx12;
+            return GraphicsApi.Direct3D12;
         }
 
         if (File.Exists(Path.Combine(directory, "vulkan-1.dll")) && !IsInjectedProxy(Path.Combine(directory, "vulkan-1.dll")))
@@ -311,7 +311,7 @@ public sealed class GameProbe(ILogger<GameProbe> logger) : IGameProbe
             return GraphicsApi.Vulkan;
         }
 
-        return GraphicsApi.Dx11;
+        return GraphicsApi.Direct3D11;
     }
 
     private static bool IsInjectedProxy(string path)

@@ -67,7 +67,7 @@ internal sealed class NvApiSession : IDisposable
     {
         if (!NativeLibrary.TryLoad("nvapi64.dll", out var library))
         {
-            return Result<NvApiSession>.Fail(new AppError(ErrorCode.UnsupportedPlatform, "nvapi64.dll could not be loaded."));
+            return Result<NvApiSession>.Fail(new AppError(ErrorCode.NvApiUnavailable, "nvapi64.dll could not be loaded."));
         }
 
         var session = nint.Zero;
@@ -82,14 +82,14 @@ internal sealed class NvApiSession : IDisposable
             // a later lookup throws.
             unload = GetDelegate<NvApiNative.UnloadDelegate>(query, NvApiNative.IdUnload);
             var initStatus = initialize();
-            if (initStatus != 0) return FailAndFree(library, ErrorCode.NvidiaApplyFailed, $"NvAPI_Initialize returned {initStatus}.");
+            if (initStatus != 0) return FailAndFree(library, ErrorCode.NvApiUnavailable, $"NvAPI_Initialize returned {initStatus}.");
             initialized = true;
             var createSession = GetDelegate<NvApiNative.CreateSessionDelegate>(query, NvApiNative.IdCreateSession);
             var sessionStatus = createSession(out session);
             if (sessionStatus != 0)
             {
                 TryUnload(unload);
-                return FailAndFree(library, ErrorCode.NvidiaApplyFailed, $"DRS_CreateSession returned {sessionStatus}.");
+                return FailAndFree(library, ErrorCode.NvApiUnavailable, $"DRS_CreateSession returned {sessionStatus}.");
             }
             var load = GetDelegate<NvApiNative.LoadSettingsDelegate>(query, NvApiNative.IdLoadSettings);
             var loadStatus = load(session);
@@ -97,7 +97,7 @@ internal sealed class NvApiSession : IDisposable
             {
                 TryDestroySession(library, session);
                 TryUnload(unload);
-                return FailAndFree(library, ErrorCode.NvidiaApplyFailed, $"DRS_LoadSettings returned {loadStatus}.");
+                return FailAndFree(library, ErrorCode.NvApiUnavailable, $"DRS_LoadSettings returned {loadStatus}.");
             }
             var getBaseProfile = GetDelegate<NvApiNative.GetBaseProfileDelegate>(query, NvApiNative.IdGetBaseProfile);
             var findProfile = GetDelegate<NvApiNative.FindProfileDelegate>(query, NvApiNative.IdFindProfile);
@@ -119,7 +119,7 @@ internal sealed class NvApiSession : IDisposable
             if (session != nint.Zero) TryDestroySession(library, session);
             if (initialized) TryUnload(unload);
             NativeLibrary.Free(library);
-            return Result<NvApiSession>.Fail(new AppError(ErrorCode.UnsupportedPlatform, exception.Message));
+            return Result<NvApiSession>.Fail(new AppError(ErrorCode.NvApiUnavailable, exception.Message));
         }
     }
 

@@ -38,13 +38,13 @@ public static class PackJsonSerializer
             // A document holding only the JSON literal null deserializes to null without throwing
             // and is reported as invalid.
             return pack is null
-                ? Result<AssetPack>.Fail(AppError.Create(ErrorCode.PackInvalidJson, ("path", Path.GetFullPath(path)), ("reason", "json is empty")))
+                ? Result<AssetPack>.Fail(AppError.Create(ErrorCode.PackInvalid, ("path", Path.GetFullPath(path)), ("reason", "json is empty")))
                 : Result<AssetPack>.Ok(pack);
         }
         catch (JsonException exception)
         {
             return Result<AssetPack>.Fail(AppError.Create(
-                ErrorCode.PackInvalidJson,
+                ErrorCode.PackInvalid,
                 ("path", Path.GetFullPath(path)),
                 ("reason", exception.Message)));
         }
@@ -62,7 +62,7 @@ public static class PackJsonSerializer
             // Any other IO failure while reading, such as a locked file, is reported as a missing
             // resource.
             return Result<AssetPack>.Fail(AppError.Create(
-                ErrorCode.PackResourceMissing,
+                ErrorCode.AssetMissing,
                 ("path", Path.GetFullPath(path)),
                 ("reason", exception.Message)));
         }

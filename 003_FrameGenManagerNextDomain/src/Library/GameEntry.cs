@@ -10,9 +10,9 @@ public sealed record GameEntry(
     string Name,
     LauncherKind Launcher,
     string InstallDirectory,
-    string RenderExePath,
+    string? RenderExePath,
     string TargetDirectory,
     GraphicsApi GraphicsApi,
-    string AppId,            // store AppID
+    string? AppId,           // store AppID
     bool   IsManual,         // added by hand rather than discovered
     GameEngine Engine = GameEngine.Unknown);  // heuristic engine guess

@@ -10,6 +10,6 @@ public enum GraphicsApi
     Direct3D10,
     Direct3D11,
     Direct3D12,
-    OpenGl,
+    OpenGL,
     Vulkan
 }

@@ -85,7 +85,7 @@ public static class GraphicsApiClassifier
         if (set.Contains("d3d9") || set.Contains("dx9"))
             return GraphicsApi.Direct3D9;
         if (set.Contains("opengl") || set.Contains("gl"))
-            return GraphicsApi.OpenGl;
+            return GraphicsApi.OpenGL;
         return GraphicsApi.Unknown;
     }
 
@@ -104,7 +104,7 @@ public static class GraphicsApiClassifier
         if (names.Contains("d3d9.dll"))
             return GraphicsApi.Direct3D9;
         if (names.Contains("opengl32.dll"))
-            return GraphicsApi.OpenGl;
+            return GraphicsApi.OpenGL;
         return GraphicsApi.Unknown;
     }
 

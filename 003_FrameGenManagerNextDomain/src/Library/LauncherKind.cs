@@ -13,5 +13,8 @@ public enum LauncherKind
     /// <summary>User picked the exe manually.</summary>
     Manual,
     /// <summary>Microsoft Xbox / Microsoft Store</summary>
-    Xbox
+    Xbox,
+    VKPlay,
+    GOG,
+    Ubisoft
 }

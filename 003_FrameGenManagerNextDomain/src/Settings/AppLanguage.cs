@@ -6,7 +6,7 @@ public enum AppLanguage
     /// ChineseSimplified is the first member, so it is the default, not System.
     /// </summary>
     ChineseSimplified,
-    English,
+    EnglishUs,
     /// <summary>Follow the OS UI culture.</summary>
     System
 }
