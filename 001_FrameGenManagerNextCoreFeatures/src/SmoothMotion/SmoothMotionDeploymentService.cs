@@ -115,11 +115,12 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         var setting = await _nvapi.SetAsync(game, targetDirectory, exePath, true, cancellationToken).ConfigureAwait(false);
         if (!setting.Ok)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_logger, "Smooth Motion NVAPI write failed; rolling back component files: {Message}", setting.Message);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_logger, "Smooth Motion NVAPI write failed; rolling back component files and setting: {Message}", setting.Message);
             // The rollback uses CancellationToken.None so that cancelling cannot leave the files
-            // deployed while the setting stays off. The result of the restore is ignored, and the
-            // NVAPI error is what gets reported.
+            // deployed while the setting stays off, nor a setting written while the files are gone.
+            // The results of both restores are ignored, and the NVAPI error is what gets reported.
             await _engine.RestoreAsync(FamilyId, targetDirectory, null, CancellationToken.None, null, false).ConfigureAwait(false);
+            await _nvapi.RestoreAsync(game, targetDirectory, exePath, CancellationToken.None).ConfigureAwait(false);
             return Result<SmoothMotionReport>.Fail(new AppError(ErrorCode.NvApiCallFailed, setting.Message));
         }
         return Result<SmoothMotionReport>.Ok(new SmoothMotionReport(deployment.Value, setting, "Smooth Motion enabled."));

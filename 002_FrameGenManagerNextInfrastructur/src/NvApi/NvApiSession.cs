@@ -124,11 +124,12 @@ internal sealed class NvApiSession : IDisposable
     }
 
     /// <summary>
-    /// Returns null when the lookup fails or the driver gives back a null handle, so callers never
-    /// have to read a status code.
+    /// Returns null when the lookup fails, the driver gives back a null handle or no executable is
+    /// known, so callers never have to read a status code.
     /// </summary>
     public nint? FindProfileForExe(string executablePath)
     {
+        if (string.IsNullOrWhiteSpace(executablePath)) return null;
         var applicationBuffer = NvApiNative.CreateApplicationBuffer(executablePath);
         try
         {

@@ -144,11 +144,14 @@ public sealed class NvApiSmoothMotion : INvApiSmoothMotion
             var currentProfiles = targets.Select(target => target.Name).OrderBy(name => name, StringComparer.Ordinal).ToList();
 
             // Never capture our own write as the user's original state. Repeated operations against the
-            // same profile set keep the original record unchanged.
+            // same profile set keep the original record unchanged; when the set changes, profiles
+            // already recorded keep their recorded original.
             if (existing is null || !existingProfiles.SequenceEqual(currentProfiles, StringComparer.Ordinal))
             {
                 var originals = targets.Select(target =>
                 {
+                    var recorded = existing?.AllTargets().FirstOrDefault(entry => string.Equals(entry.Profile, target.Name, StringComparison.Ordinal));
+                    if (recorded is not null) return recorded;
                     var current = session.ReadSetting(target.Profile, SmoothMotionSettingId);
                     return new SmProfileTarget(target.Name, target.Name.StartsWith("FrameGen Manager - ", StringComparison.Ordinal), current.HasValue, current);
                 }).ToList();
@@ -183,7 +186,7 @@ public sealed class NvApiSmoothMotion : INvApiSmoothMotion
             // The reported value and profile are those of the first target only.
             return new SmoothMotionChangeResult(ok, readBacks.FirstOrDefault(), targets[0].Name, message);
         }
-        catch (Exception ex) when (ex is NvApiException or InvalidOperationException or IOException)
+        catch (Exception ex) when (ex is NvApiException or InvalidOperationException or IOException or ArgumentException)
         {
             _logger.LogError(ex, "Could not set Smooth Motion for {Game}", game);
             return Failure(ex.Message);
