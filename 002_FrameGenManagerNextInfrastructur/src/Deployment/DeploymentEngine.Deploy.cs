@@ -212,8 +212,8 @@ public sealed partial class DeploymentEngine
     /// <summary>
     /// Cleans files no manifest records: refused while a deployment is recorded. A path is removed
     /// only when it still holds one of its candidate hashes, else it is kept as a conflict; the INI
-    /// and owned folders go only once something of ours was removed. Nothing removed fails with
-    /// Conflict when changed files were kept, else with NothingToUninstall.
+    /// and owned folders go only once something of ours was removed, and nothing removed fails
+    /// with NothingToUninstall.
     /// </summary>
     public async Task<Result<RestoreReport>> CleanAsync(string familyId, string targetDirectory, IReadOnlyList<CleanupCandidate> candidates, IReadOnlyList<string> ownedDirectories, string? iniRelativePath, IProgress<DeploymentProgress>? progress, CancellationToken cancellationToken)
     {
@@ -271,9 +271,7 @@ public sealed partial class DeploymentEngine
             }
             if (removedRecords.Count == 0)
             {
-                return Result<RestoreReport>.Fail(conflictedFiles.Count > 0
-                    ? AppError.Create(ErrorCode.Conflict, ("target", target), ("files", string.Join(", ", conflictedFiles)))
-                    : AppError.Create(ErrorCode.NothingToUninstall, ("target", target)));
+                return Result<RestoreReport>.Fail(AppError.Create(ErrorCode.NothingToUninstall, ("target", target), ("kept", string.Join(", ", conflictedFiles))));
             }
             if (iniRelativePath != null && NormalizeRelative(iniRelativePath) is string ini && GetTargetPath(target, ini) is { IsSuccess: true } iniPath
                 && File.Exists(iniPath.Value) && TryFileAction(() => File.Delete(iniPath.Value!), ini, warnings))
