@@ -176,7 +176,7 @@ public sealed partial class GameLibraryService : IGameLibraryService, IDisposabl
 
                 var entry = await _probe.ProbeAsync(candidate, cancellationToken).ConfigureAwait(false);
 
-                lock (entries) entries.Add(entry);
+                if (entry is not null) lock (entries) entries.Add(entry);
 
             }
 

@@ -102,8 +102,8 @@ public sealed class GameLibraryStore(AppPaths paths, ILogger<GameLibraryStore> l
             Scanned = library.Scanned ?? [],
             Manual = library.Manual ?? [],
             IgnoredIds = library.IgnoredIds ?? [],
-            TargetOverrides = library.TargetOverrides
-                ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
+            TargetOverrides = new Dictionary<string, string>(library.TargetOverrides ?? [],
+                StringComparer.OrdinalIgnoreCase),
         };
     }
 

@@ -113,6 +113,29 @@ public sealed partial class LooseGameScanner : IGameScanner
     }
 
     /// <summary>
+    /// Folders directly under each ready fixed drive whose names are in LibraryRootNames, at most
+    /// MaxRoots; an unreadable drive is skipped.
+    /// </summary>
+    private List<string> FindLibraryRoots()
+    {
+        var roots = new List<string>();
+        foreach (var drive in DriveInfo.GetDrives().Where(drive => drive.IsReady && drive.DriveType == DriveType.Fixed))
+        {
+            try
+            {
+                roots.AddRange(Directory.EnumerateDirectories(drive.RootDirectory.FullName)
+                    .Where(directory => LibraryRootNames.Contains(Path.GetFileName(directory))));
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                _logger.LogDebug(exception, "Could not enumerate drive {Drive}", drive.Name);
+            }
+        }
+
+        return roots.Take(MaxRoots).ToList();
+    }
+
+    /// <summary>
     /// Depth-first walk that stops at the first executable passing the filters, so most game
     /// folders return after only a few entries. MaxWalkEntries counts files and folders together
     /// across the whole walk.

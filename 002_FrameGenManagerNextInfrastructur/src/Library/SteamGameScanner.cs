@@ -66,11 +66,12 @@ public sealed class SteamGameScanner : IGameScanner
             {
                 var document = ValveKeyValues.Parse(File.ReadAllText(libraryFile));
                 var paths = document.FindStringValues("path").ToList();
-                // When no "path" value is found anywhere, top-level entries with all-digit keys
-                // and string values are taken as library paths, e.g. "0" "D:\\Games".
+                // When no "path" value is found anywhere, entries with all-digit keys and string
+                // values at the top level or one level down (the old layout nests them in
+                // "LibraryFolders") are taken as library paths, e.g. "0" "D:\\Games".
                 if (paths.Count == 0)
                 {
-                    paths.AddRange(document.Values
+                    paths.AddRange(document.Values.Concat(document.Values.Values.OfType<ValveKeyValues>().SelectMany(child => child.Values))
                         .Where(pair => pair.Key.All(char.IsAsciiDigit) && pair.Value is string)
                         .Select(pair => (string)pair.Value));
                 }

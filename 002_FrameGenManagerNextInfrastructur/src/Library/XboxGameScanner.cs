@@ -31,6 +31,27 @@ public sealed partial class XboxGameScanner : IGameScanner
     }
 
     /// <summary>
+    /// Scans the XboxGames folder of each ready fixed drive; a folder reported twice is kept once,
+    /// by full path ignoring case, and the result is sorted by name.
+    /// </summary>
+    private IReadOnlyList<GameCandidate> Scan()
+    {
+        var games = new Dictionary<string, GameCandidate>(StringComparer.OrdinalIgnoreCase);
+        foreach (var root in DriveInfo.GetDrives()
+                     .Where(drive => drive.IsReady && drive.DriveType == DriveType.Fixed)
+                     .Select(drive => Path.Combine(drive.RootDirectory.FullName, "XboxGames"))
+                     .Where(Directory.Exists))
+        {
+            foreach (var game in ScanFromRoot(root))
+            {
+                games.TryAdd(Path.GetFullPath(game.InstallDirectory!), game);
+            }
+        }
+
+        return games.Values.OrderBy(game => game.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+    }
+
+    /// <summary>
     /// Every folder directly under the root that passes LooksLikeXboxGame becomes a candidate named
     /// after the folder, with no store id. An unreadable root gives an empty list and only a debug
     /// log.
