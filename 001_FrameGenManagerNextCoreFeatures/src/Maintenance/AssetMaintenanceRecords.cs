@@ -15,15 +15,7 @@ public sealed record AssetUpdateReport(IReadOnlyList<AssetUpdateItem> Items)
     public int CountFor(AssetFamily family) => Items.Count(item => item.Family == family);
 }
 
-public sealed record AssetUpdateItem(
-    AssetFamily Family,
-    string GameId,
-    string GameName,
-    string TargetDirectory,
-    string? ExePath,
-    string PackId,
-    string DeployedVersion,
-    string CurrentVersion);
+public sealed record AssetUpdateItem(AssetFamily Family, string GameName, string TargetDirectory, string? ExePath);
 
 /// <summary>
 /// Assets.Clearing: "{0}: {1} ({2}/{3})".
