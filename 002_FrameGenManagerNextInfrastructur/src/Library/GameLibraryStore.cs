@@ -14,7 +14,7 @@ namespace FrameGenManagerNext.Infrastructure.Library;
 public sealed class GameLibraryStore(AppPaths paths, ILogger<GameLibraryStore> logger) : IGameLibraryStore
 {
     // String enums (launcher kind) must use the same camelCase convention as the outer properties.
-    private static readonly JsonSerializerOptions Options = CreateOptions();
+    internal static readonly JsonSerializerOptions Options = CreateOptions();
 
     private string LibraryPath => Path.Combine(paths.LibraryDirectory, "library.json");
 

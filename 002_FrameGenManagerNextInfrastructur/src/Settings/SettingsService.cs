@@ -1,9 +1,9 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using FrameGenManagerNext.Core.Features.Settings;
 using FrameGenManagerNext.Domain.Errors;
 using FrameGenManagerNext.Domain.Results;
 using FrameGenManagerNext.Domain.Settings;
+using FrameGenManagerNext.Infrastructure.Library;
 using FrameGenManagerNext.Infrastructure.Paths;
 using Microsoft.Extensions.Logging;
 
@@ -16,7 +16,7 @@ namespace FrameGenManagerNext.Infrastructure.Settings;
 public sealed class SettingsService : ISettingsService
 {
     // The same conventions as library.json: camelCase names and camelCase string enums.
-    private static readonly JsonSerializerOptions Options = CreateOptions();
+    private static readonly JsonSerializerOptions Options = GameLibraryStore.Options;
 
     private readonly AppPaths _paths;
     private readonly ILogger<SettingsService> _logger;
@@ -100,19 +100,5 @@ public sealed class SettingsService : ISettingsService
         {
             _logger.LogWarning(exception, "Could not quarantine corrupt settings");
         }
-    }
-
-    private static JsonSerializerOptions CreateOptions()
-    {
-        var options = new JsonSerializerOptions
-        {
-            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-            PropertyNameCaseInsensitive = true,
-            ReadCommentHandling = JsonCommentHandling.Skip,
-            AllowTrailingCommas = true,
-            WriteIndented = true,
-        };
-        options.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
-        return options;
     }
 }
