@@ -237,7 +237,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         try
         {
             // GetFullPath can throw on malformed input. Those exceptions are turned into a
-            // NonexistentTargetPath result instead of propagating.
+            // InvalidPath result instead of propagating.
             target = Path.GetFullPath(targetDirectory);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)

@@ -32,7 +32,7 @@ public static class PackJsonSerializer
         {
             var json = File.ReadAllText(path);
             // Unknown properties are rejected by the options, so a misspelled manifest key
-            // surfaces as PackInvalidJson instead of being silently ignored.
+            // surfaces as PackInvalid instead of being silently ignored.
             var pack = JsonSerializer.Deserialize<AssetPack>(json, Options);
 
             // A document holding only the JSON literal null deserializes to null without throwing
