@@ -382,13 +382,25 @@ public sealed class Dlss5DeploymentService(
             arguments);
         progress?.Report(new DeploymentProgress("installer", "ReShade", 0, 0));
 
-        // The setup gets 240 seconds; a timeout is treated like a non-zero exit code.
-        ProcessResult run = await processRunner.RunAsync(
-            installer.InstallerPath,
-            arguments,
-            targetDirectory,
-            TimeSpan.FromSeconds(240),
-            cancellationToken);
+        // The setup gets 240 seconds; a timeout is treated like a non-zero exit code. A setup that
+        // cannot start, or a cancel, is a failure too, so InstallAsync still rolls back.
+        ProcessResult run;
+        try
+        {
+            run = await processRunner.RunAsync(
+                installer.InstallerPath,
+                arguments,
+                targetDirectory,
+                TimeSpan.FromSeconds(240),
+                cancellationToken);
+        }
+        catch (Exception error) when (error is IOException or Win32Exception or OperationCanceledException)
+        {
+            return Result<string>.Fail(new AppError(
+                error is OperationCanceledException ? ErrorCode.OperationCancelled : ErrorCode.InstallerFailed,
+                error.Message));
+        }
+
         if (run.TimedOut || run.ExitCode != 0)
         {
             logger.LogWarning(
