@@ -31,7 +31,7 @@ public sealed class ReframeworkDeploymentService(IPackRepository packs, IDeploym
     /// <summary>
     /// Skips with AlreadyExists when REFramework is there (deployed by us, or a dinput8.dll beside its
     /// reframework folder) and with Conflict when dinput8.dll belongs to another mod; callers show
-    /// these as notes and go on.
+    /// these as notes and go on. A Partial deployment is deployed again.
     /// </summary>
     public async Task<Result<DeploymentReport>> InstallAsync(string targetDirectory, IProgress<DeploymentProgress> progress, CancellationToken cancellationToken)
     {
@@ -48,7 +48,7 @@ public sealed class ReframeworkDeploymentService(IPackRepository packs, IDeploym
         }
 
         string target = plan.Value!.TargetDirectory;
-        if (inspection.Value!.State != DeploymentState.NotDeployed ||
+        if (inspection.Value!.State is not (DeploymentState.NotDeployed or DeploymentState.Partial) ||
             File.Exists(Path.Combine(target, ProxyName)) && Directory.Exists(Path.Combine(target, RuntimeDirectory)))
         {
             return Result<DeploymentReport>.Fail(AppError.Create(ErrorCode.AlreadyExists, ("target", target), ("reason", "REFramework is already installed")));
