@@ -366,10 +366,15 @@ public partial class MainWindow
 
         try
         {
+            // Minimizing leaves the control visible, and a visible browser cannot be suspended, so
+            // it is hidden first; ResumeBrowser shows it again.
+            Browser.Visibility = Visibility.Hidden;
             // A false result leaves _suspended unset, so the next hide tries again.
             _suspended = await core.TrySuspendAsync();
         }
-        catch (Exception exception) when (exception is InvalidOperationException or NotSupportedException)
+        catch (Exception exception) when (exception is InvalidOperationException
+            or NotSupportedException
+            or System.Runtime.InteropServices.COMException)
         {
             _logger.LogDebug(exception, "Could not suspend WebView2");
         }
@@ -377,6 +382,7 @@ public partial class MainWindow
 
     private void ResumeBrowser()
     {
+        Browser.Visibility = Visibility.Visible;
         if (!_suspended)
         {
             return;
