@@ -76,6 +76,9 @@ const App = (() => {
     element.title = error.diagnostic || '';
   }
 
+  /** Asks a yes/no question in the chosen language. */
+  const confirm = (key, ...args) => window.confirm(t(key, ...args));
+
   /** Disables a button until the request ends. */
   function busy(button, promise) {
     button.disabled = true;
@@ -96,5 +99,5 @@ const App = (() => {
     show('library');
   });
 
-  return { call, cancel, t, status, failed, busy, show, pages, $: id => document.getElementById(id) };
+  return { call, cancel, t, status, failed, confirm, busy, show, pages, $: id => document.getElementById(id) };
 })();
