@@ -76,6 +76,20 @@ const App = (() => {
     element.title = error.diagnostic || '';
   }
 
+  /** A text with arguments that are not keys; it takes the new language at the next refresh. */
+  function say(element, key, ...args) {
+    delete element.dataset.t;
+    element.classList.remove('error');
+    element.textContent = t(key, ...args);
+  }
+
+  /** A deployment step: Progress.<phase>, its item and its count. */
+  function progress(element, step) {
+    say(element, 'Progress.' + step.phase);
+    if (step.item) element.textContent += ': ' + step.item;
+    if (step.total) element.textContent += ' (' + step.current + '/' + step.total + ')';
+  }
+
   /** Asks a yes/no question in the chosen language. */
   const confirm = (key, ...args) => window.confirm(t(key, ...args));
 
@@ -99,5 +113,5 @@ const App = (() => {
     show('library');
   });
 
-  return { call, cancel, t, status, failed, confirm, busy, show, pages, $: id => document.getElementById(id) };
+  return { call, cancel, t, status, failed, say, progress, confirm, busy, show, pages, $: id => document.getElementById(id) };
 })();

@@ -24,19 +24,6 @@
   let loading = null;
   let running = 0;
 
-  /** A text with arguments that are not keys; it takes the new language at the next refresh. */
-  function say(element, key, ...args) {
-    delete element.dataset.t;
-    element.classList.remove('error');
-    element.textContent = App.t(key, ...args);
-  }
-
-  function showProgress(element, progress) {
-    say(element, 'Progress.' + progress.phase);
-    if (progress.item) element.textContent += ': ' + progress.item;
-    if (progress.total) element.textContent += ' (' + progress.current + '/' + progress.total + ')';
-  }
-
   function keyName(code) {
     if (code == null) return App.t('Common.None');
     if (keyNames[code]) return keyNames[code];
@@ -104,7 +91,7 @@
     buttons.uninstall.disabled = !game.exe || (inspection && !deployed && !inspection.reShadePresent && !leftovers);
     buttons.clean.hidden = !leftovers;
     buttons.clean.disabled = !game.exe;
-    if (legacy) say(info, 'Dlss5.LegacyHint', (inspection.legacyFiles || []).join(', '));
+    if (legacy) App.say(info, 'Dlss5.LegacyHint', (inspection.legacyFiles || []).join(', '));
     else info.textContent = '';
     info.title = '';
   }
@@ -140,7 +127,7 @@
     running++;
     App.status(note, runningKey);
     try {
-      const result = await App.call('dlss5.' + method, args, progress => showProgress(note, progress));
+      const result = await App.call('dlss5.' + method, args, progress => App.progress(note, progress));
       if (method === 'install') {
         App.status(note, 'Dlss5.Status.Installed');
         if (result.note) after = () => App.status(info, result.note);
@@ -151,7 +138,7 @@
       } else {
         App.status(note, 'Dlss5.Status.UninstallPartial');
         after = () => {
-          say(info, 'Dlss5.UninstallIncomplete', result.remaining.length);
+          App.say(info, 'Dlss5.UninstallIncomplete', result.remaining.length);
           info.title = result.remaining.join('\n');
         };
       }

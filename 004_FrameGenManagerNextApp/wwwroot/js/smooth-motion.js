@@ -22,19 +22,6 @@
   let loading = null;
   let running = 0;
 
-  /** A text with more than one argument; it takes the new language at the next refresh. */
-  function say(element, key, ...args) {
-    delete element.dataset.t;
-    element.classList.remove('error');
-    element.textContent = App.t(key, ...args);
-  }
-
-  function showProgress(element, progress) {
-    say(element, 'Progress.' + progress.phase);
-    if (progress.item) element.textContent += ': ' + progress.item;
-    if (progress.total) element.textContent += ' (' + progress.current + '/' + progress.total + ')';
-  }
-
   /** The gate explains why the component can or cannot be deployed on this GPU and driver. */
   function showGate(gpu, minimum) {
     $('sm-gpu').textContent = gpu.name || App.t('Common.NoAdapter');
@@ -47,7 +34,7 @@
     const notes = $('sm-notes');
     switch (gpu.smoothMotion) {
       case 'Supported': App.status(notes, 'SmoothMotion.Ready'); break;
-      case 'DriverTooOld': say(notes, 'SmoothMotion.DriverTooOldDetail', gpu.driverVersion, minimum); break;
+      case 'DriverTooOld': App.say(notes, 'SmoothMotion.DriverTooOldDetail', gpu.driverVersion, minimum); break;
       case 'GpuNotSupported': App.status(notes, 'Errors.GpuUnsupported'); break;
       case 'GpuNotNeeded': App.status(notes, 'Errors.GpuNotNeeded'); break;
       default: App.status(notes, 'SmoothMotion.GateUnknownDetail');
@@ -94,7 +81,7 @@
     running++;
     App.status(note, runningKey);
     try {
-      await App.call('smoothMotion.' + action, { id }, progress => showProgress(note, progress));
+      await App.call('smoothMotion.' + action, { id }, progress => App.progress(note, progress));
       App.status(note, doneKey);
     } catch (error) {
       App.failed(note, 'SmoothMotion.Status.Failed', error);
