@@ -57,8 +57,6 @@ public sealed partial class GameLibraryService : IGameLibraryService, IDisposabl
 
     {
 
-        var existing = await _store.LoadAsync(cancellationToken).ConfigureAwait(false);
-
         var warnings = new List<string>();
 
         var candidates = new List<GameCandidate>();
@@ -216,52 +214,70 @@ public sealed partial class GameLibraryService : IGameLibraryService, IDisposabl
 
 
 
-        // Installs the user added by hand win over scanned ones: a scanned entry whose full path
-        // matches a manual entry is dropped, so the same folder never appears in both lists.
-        // Comparison is case-insensitive, as on Windows paths.
-        var manualDirectories = new HashSet<string>(existing.Manual.Select(g => Path.GetFullPath(g.InstallDirectory)),
+        // Like every other edit, the final write holds _writeLock across load and save, so an add,
+        // removal or target override saved while probing ran is kept.
+        await _writeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
 
-                                                    StringComparer.OrdinalIgnoreCase);
+        GameLibrary library;
 
-        var scanned = entries
-
-            .Where(entry => !manualDirectories.Contains(Path.GetFullPath(entry.InstallDirectory)))
-
-            .OrderBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase)
-
-            .ToList();
-
-
-
-        // Scanned entries are rebuilt from this run; Manual, IgnoredIds and TargetOverrides are
-        // carried over from the load at the start of the scan.
-        var library = new GameLibrary
+        try
 
         {
 
-            SchemaVersion = 1,
+            var existing = await _store.LoadAsync(cancellationToken).ConfigureAwait(false);
 
-            LastScanUtc = DateTimeOffset.UtcNow,
+            // Installs the user added by hand win over scanned ones: a scanned entry whose full path
+            // matches a manual entry is dropped, so the same folder never appears in both lists.
+            // Comparison is case-insensitive, as on Windows paths.
+            var manualDirectories = new HashSet<string>(existing.Manual.Select(g => Path.GetFullPath(g.InstallDirectory)),
 
-            Scanned = scanned,
+                                                        StringComparer.OrdinalIgnoreCase);
 
-            Manual = existing.Manual,
+            var scanned = entries
 
-            IgnoredIds = existing.IgnoredIds,
+                .Where(entry => !manualDirectories.Contains(Path.GetFullPath(entry.InstallDirectory)))
 
-            TargetOverrides = existing.TargetOverrides
+                .OrderBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase)
 
-        };
+                .ToList();
 
 
 
-        // Only the final write is done under _writeLock; a manual add or override saved while
-        // probing was running is overwritten by the copy loaded at the start.
-        await SaveAsync(library, cancellationToken).ConfigureAwait(false);
+            // Scanned entries are rebuilt from this run; Manual, IgnoredIds and TargetOverrides are
+            // the stored ones.
+            library = new GameLibrary
+
+            {
+
+                SchemaVersion = 1,
+
+                LastScanUtc = DateTimeOffset.UtcNow,
+
+                Scanned = scanned,
+
+                Manual = existing.Manual,
+
+                IgnoredIds = existing.IgnoredIds,
+
+                TargetOverrides = existing.TargetOverrides
+
+            };
+
+            await _store.SaveAsync(library, cancellationToken).ConfigureAwait(false);
+
+        }
+
+        finally
+
+        {
+
+            _writeLock.Release();
+
+        }
 
         // The final report counts kept scanned entries, which may be fewer than the probed total
         // after manual entries are removed.
-        progress?.Report(new GameScanProgress("done", string.Empty, scanned.Count, scanned.Count));
+        progress?.Report(new GameScanProgress("done", string.Empty, library.Scanned.Count, library.Scanned.Count));
 
         return new GameScanResult(library, warnings);
 

@@ -97,6 +97,25 @@ public sealed class GameLibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task Scan_keeps_a_manual_add_saved_while_its_probing_was_held_back()
+    {
+        Touch("Bar", "Bar.exe");
+        var exe = Touch("Manual", "Game.exe");
+        var probe = new HeldProbe(new GameProbe(NullLogger<GameProbe>.Instance));
+        var service = Service(probe, new GameCandidate("Bar", Path.Combine(_root, "Bar"), LauncherKind.Loose, null));
+
+        var scan = service.ScanAsync(null, CancellationToken.None);
+        await probe.Started.Task;
+        await service.AddManualAsync(exe, CancellationToken.None);
+        probe.Release.SetResult();
+        await scan;
+
+        var saved = await Store().LoadAsync(CancellationToken.None);
+        Assert.Equal(exe, saved.Manual.Single().RenderExePath);
+        Assert.Equal(["Bar"], saved.Scanned.Select(game => game.Name));
+    }
+
+    [Fact]
     public async Task SteamCover_finds_the_local_librarycache_cover_without_downloading()
     {
         SteamApp("Steam", "4242", "Foo");
@@ -121,6 +140,22 @@ public sealed class GameLibraryTests : IDisposable
     {
         public Task<GameEntry?> ProbeAsync(GameCandidate candidate, CancellationToken cancellationToken) =>
             candidate.Name == name ? Task.FromResult<GameEntry?>(null) : inner.ProbeAsync(candidate, cancellationToken);
+
+        public Task<GameEntry?> ProbeManualAsync(string exePath, CancellationToken cancellationToken) =>
+            inner.ProbeManualAsync(exePath, cancellationToken);
+    }
+
+    private sealed class HeldProbe(IGameProbe inner) : IGameProbe
+    {
+        public TaskCompletionSource Started { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public async Task<GameEntry?> ProbeAsync(GameCandidate candidate, CancellationToken cancellationToken)
+        {
+            Started.TrySetResult();
+            await Release.Task;
+            return await inner.ProbeAsync(candidate, cancellationToken);
+        }
 
         public Task<GameEntry?> ProbeManualAsync(string exePath, CancellationToken cancellationToken) =>
             inner.ProbeManualAsync(exePath, cancellationToken);
