@@ -14,7 +14,7 @@ internal static class StringCatalog
         ["Startup.Title"] = ("正在启动 FrameGen Manager-Next", "Starting FrameGen Manager-Next"),
         ["Startup.Loading"] = ("正在加载本地游戏库…", "Loading the local game library…"),
         ["Startup.FailedTitle"] = ("FrameGen Manager-Next 启动失败", "FrameGen Manager-Next failed to start"),
-        ["Startup.FailedMessage"] = ("启动失败。诊断日志已写入：", "Startup failed. A diagnostic log was written to:"),
+        ["Startup.FailedMessage"] = ("启动失败。诊断日志已写入：{0}", "Startup failed. A diagnostic log was written to: {0}"),
         ["Startup.AlreadyRunning"] = ("FrameGen Manager-Next 已经在运行。", "FrameGen Manager-Next is already running."),
         ["Fallback.Title"] = ("界面加载失败", "Interface failed to load"),
         ["Fallback.Retry"] = ("重新加载界面", "Reload interface"),

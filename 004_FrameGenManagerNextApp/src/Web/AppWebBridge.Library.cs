@@ -196,22 +196,12 @@ public sealed partial class AppWebBridge
         };
     }
 
-    /// <summary>
-    /// REFramework goes in first for RE Engine games; its failure stops the deploy, its note is
-    /// returned for the page to show.
-    /// </summary>
     private async Task<object?> DeployFrameGenAsync(BridgeCall call)
     {
         var args = call.Args<FrameGenDeployArgs>();
         var game = await FindLibraryGameAsync(args.Id, call.Token);
-        var progress = call.Progress<DeploymentProgress>();
-        var first = await InstallReframeworkFirstAsync(game, progress, call.Token);
-        if (!first.TryGetValue(out var note))
-        {
-            return first.Error;
-        }
-        var result = await _frameGen.DeployAsync(game.TargetDirectory, args.Options, progress, call.Token);
-        return result.TryGetValue(out var report) ? new { report, note } : result.Error;
+        var result = await _frameGen.DeployAsync(game.TargetDirectory, args.Options, call.Progress<DeploymentProgress>(), call.Token);
+        return result.TryGetValue(out var report) ? report : result.Error;
     }
 
     private static bool IsActiveManifest(DeploymentManifest? manifest) =>

@@ -6,7 +6,7 @@ using FrameGenManagerNext.Domain.Results;
 namespace FrameGenManagerNext.App.Web;
 
 /// <summary>
-/// REFramework for RE Engine games, installed ahead of frame generation and DLSS5.
+/// REFramework for RE Engine games, installed ahead of DLSS5.
 /// </summary>
 public sealed partial class AppWebBridge
 {

@@ -106,12 +106,13 @@ const App = (() => {
   }
 
   document.querySelectorAll('nav [data-page]').forEach(button => button.addEventListener('click', () => show(button.dataset.page)));
-  call('app.texts').then(data => {
+  // Asked for once every page script has run and registered its page.
+  document.addEventListener('DOMContentLoaded', () => call('app.texts').then(data => {
     texts = data;
     applyTexts();
     Object.values(pages).forEach(page => page.start?.());
     show('library');
-  });
+  }));
 
   return { call, cancel, t, status, failed, say, progress, confirm, busy, show, pages, $: id => document.getElementById(id) };
 })();

@@ -302,7 +302,6 @@
     const result = await job($('fg-deploy'), 'Library.Status.Deploying', 'framegen.deploy', { id: game.id, options }, 'Library.Status.DeployFailedCode');
     if (!result) return;
     App.status(fgStatus, 'Library.Status.DeployDone', game.name);
-    if (result.note) $('fg-note').replaceChildren(el('p', result.note));
   }
 
   async function restore(force) {
