@@ -317,9 +317,11 @@ public sealed class Dlss5DeploymentService(
 
             // A failed ReShade step rolls back the pack files already deployed;
             // CancellationToken.None keeps the rollback running even when the caller's token has
-            // fired.
-            await engine.RestoreAsync(FamilyId, plan.Value.TargetDirectory, progress: null, CancellationToken.None);
-            return Result<Dlss5Report>.Fail(reShade.Error);
+            // fired. A failed rollback is added to the error, since the pack files then remain.
+            Result<RestoreReport> rollback = await engine.RestoreAsync(FamilyId, plan.Value.TargetDirectory, progress: null, CancellationToken.None);
+            return Result<Dlss5Report>.Fail(rollback.IsFailure
+                ? reShade.Error with { Diagnostic = $"{reShade.Error.Diagnostic}; rollback failed: {rollback.Error!.Code} {rollback.Error.Diagnostic}" }
+                : reShade.Error);
         }
 
         // Post-install notes start from the deployment warnings so they are not lost when config
