@@ -113,7 +113,16 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                         // is effectively done and is counted as restored without copying.
                         if (record.ExistedBefore && backupPath is string backupSource && File.Exists(backupSource))
                         {
-                            string backupHash2 = await HashFileAsync(backupSource, cancellationToken);
+                            // An unreadable backup cannot match, so the file is handled as changed below.
+                            string? backupHash2;
+                            try
+                            {
+                                backupHash2 = await HashFileAsync(backupSource, cancellationToken);
+                            }
+                            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                            {
+                                backupHash2 = null;
+                            }
                             if (string.Equals(hash, backupHash2, StringComparison.OrdinalIgnoreCase))
                             {
                                 int restored2 = restored;
@@ -249,6 +258,12 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                     else
                     {
                         warnings.Add("Original backup is missing: " + record.RelativePath);
+                        // The original is gone from both places; only a forced restore gives it up.
+                        if (!force)
+                        {
+                            conflicts++;
+                            conflictedFiles.Add(record.RelativePath);
+                        }
                     }
                 }
                 // Progress counts only restored and removed files, so it can stay below the total
@@ -543,7 +558,8 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
     private static List<string> CollectLeftovers(FrameGenManagerNext.Domain.Deployment.DeploymentManifest manifest, string targetDirectory)
     {
         // Only top-level folders from recorded paths are scanned; a first segment containing a dot
-        // is taken to be a file at the root and skipped.
+        // is taken to be a file at the root and skipped. Only files written since the manifest was
+        // created count, so files the folder already held before the deployment are not leftovers.
         HashSet<string> recognized = new HashSet<string>(manifest.Files.Select((DeployedFileRecord file) => file.RelativePath), StringComparer.OrdinalIgnoreCase);
         IEnumerable<string> recordedFirstSegments = from @file in manifest.Files
                                                     select @file.RelativePath.Split('/')[0] into segment
@@ -563,7 +579,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                 foreach (string file in Directory.EnumerateFiles(path.Value!, "*", SearchOption.AllDirectories))
                 {
                     string relative = Path.GetRelativePath(targetDirectory, file).Replace('\\', '/');
-                    if (!recognized.Contains(relative))
+                    if (!recognized.Contains(relative) && File.GetLastWriteTimeUtc(file) >= manifest.CreatedUtc.UtcDateTime)
                     {
                         leftovers.Add(relative);
                     }

@@ -86,8 +86,9 @@ public sealed class LegacyDeploymentReader : ILegacyDeploymentReader
             if (root.TryGetProperty("files", out JsonElement filesElement) && filesElement.ValueKind == JsonValueKind.Array)
                 foreach (JsonElement entry in filesElement.EnumerateArray())
                 {
-                    string? relativePath = entry.TryGetProperty("rel_path", out JsonElement relPath) ? relPath.GetString() : null;
-                    string? deployedHash = entry.TryGetProperty("deployed_sha256", out JsonElement deployed) ? deployed.GetString() : null;
+                    if (entry.ValueKind != JsonValueKind.Object) continue;
+                    string? relativePath = entry.TryGetProperty("rel_path", out JsonElement relPath) && relPath.ValueKind == JsonValueKind.String ? relPath.GetString() : null;
+                    string? deployedHash = entry.TryGetProperty("deployed_sha256", out JsonElement deployed) && deployed.ValueKind == JsonValueKind.String ? deployed.GetString() : null;
                     Domain.Results.Result<string> safe = SafePath.NormalizeRelativePath(relativePath);
                     // An entry is kept only with a safe relative path and a 64-character hash;
                     // other entries are skipped without failing the manifest.
@@ -101,7 +102,9 @@ public sealed class LegacyDeploymentReader : ILegacyDeploymentReader
                               && installingElement.ValueKind == JsonValueKind.True;
             return new LegacyDeploymentInfo(manifestPath, proxy, installing, files) { GameDirectory = normalizedGameDir };
         }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        // A root that is not an object, or a game_dir or proxy_name that is not text, throws
+        // InvalidOperationException and drops the manifest like unreadable JSON.
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException or InvalidOperationException)
         { _logger.LogDebug(ex, "Could not read legacy manifest {Path}", manifestPath); return null; }
     }
 }

@@ -102,8 +102,8 @@ public sealed class SteamCoverService : IGameCoverService
                 try
                 {
                     // The 10-second client timeout surfaces as TaskCanceledException and is caught
-                    // below, so the next host is tried; cancellation of the caller's token is
-                    // caught there too.
+                    // below, so the next host is tried; cancellation of the caller's token is not
+                    // caught and reaches the caller.
                     using var response = await Client.GetAsync(host + string.Format(CultureInfo.InvariantCulture, path, appId), cancellationToken);
                     if (!response.IsSuccessStatusCode)
                     {
@@ -128,7 +128,7 @@ public sealed class SteamCoverService : IGameCoverService
                     File.Move(temp, destination, overwrite: true);
                     return destination;
                 }
-                catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or IOException)
+                catch (Exception exception) when ((exception is HttpRequestException or TaskCanceledException or IOException) && !cancellationToken.IsCancellationRequested)
                 {
                     _logger.LogDebug(exception, "Could not download Steam cover {AppId} from {Host}", appId, host);
                 }

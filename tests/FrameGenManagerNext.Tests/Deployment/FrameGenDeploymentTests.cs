@@ -20,10 +20,15 @@ public sealed class FrameGenDeploymentTests : IDisposable
     public FrameGenDeploymentTests()
     {
         _game = Directory.CreateDirectory(Path.Combine(_root, "game")).FullName;
+        _service = Service([]);
+    }
+
+    private FrameGenDeploymentService Service(IReadOnlyList<string> legacyBackupRoots)
+    {
         var paths = new AppPaths(Path.Combine(_root, "data"));
         var engine = new DeploymentEngine(paths, new BackupStore(paths, NullLogger<BackupStore>.Instance), NullLogger<DeploymentEngine>.Instance);
-        _service = new FrameGenDeploymentService(new PackRepository(paths, NullLogger<PackRepository>.Instance), engine,
-            new LegacyDeploymentReader(NullLogger<LegacyDeploymentReader>.Instance, []), NullLogger<FrameGenDeploymentService>.Instance);
+        return new FrameGenDeploymentService(new PackRepository(paths, NullLogger<PackRepository>.Instance), engine,
+            new LegacyDeploymentReader(NullLogger<LegacyDeploymentReader>.Instance, legacyBackupRoots), NullLogger<FrameGenDeploymentService>.Instance);
     }
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
@@ -109,6 +114,33 @@ public sealed class FrameGenDeploymentTests : IDisposable
 
         Assert.True((await _service.DeployAsync(_game, FrameGenOptions.Default, null!, default)).IsSuccess);
         Assert.Equal(ErrorCode.Conflict, (await _service.CleanAsync(_game, null!, default)).Error!.Code);
+    }
+
+    /// <summary>
+    /// An old tool's manifests that are not objects, or hold values of another kind, are passed
+    /// over; they used to throw out of the whole scan.
+    /// </summary>
+    [Fact]
+    public async Task Legacy_manifests_of_another_shape_are_passed_over_and_a_good_one_is_cleaned()
+    {
+        string backups = Path.Combine(_root, "legacy");
+        string sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Original)).ToLowerInvariant();
+        string[] manifests =
+        [
+            "[]",
+            """{ "game_dir": 5 }""",
+            $$"""{ "game_dir": {{System.Text.Json.JsonSerializer.Serialize(_game)}}, "files": [1, { "rel_path": 2, "deployed_sha256": "{{sha}}" }, { "rel_path": "nvngx.dll", "deployed_sha256": "{{sha}}" }] }""",
+        ];
+        for (int index = 0; index < manifests.Length; index++)
+        {
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(backups, index.ToString())).FullName, "manifest.json"), manifests[index]);
+        }
+        File.WriteAllBytes(At("nvngx.dll"), Original);
+        var service = Service([backups]);
+
+        Assert.Equal(DeploymentState.InstalledWithoutManifest, (await service.InspectAsync(_game, FrameGenOptions.Default, default)).Value!.State);
+        Assert.Equal(1, (await service.CleanAsync(_game, null!, default)).Value!.RemovedFiles);
+        Assert.False(File.Exists(At("nvngx.dll")));
     }
 
     [Theory]

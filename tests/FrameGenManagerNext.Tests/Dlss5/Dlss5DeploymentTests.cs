@@ -101,6 +101,22 @@ public sealed class Dlss5DeploymentTests : IDisposable
         Assert.Equal([_exe], Directory.GetFileSystemEntries(_game));
     }
 
+    /// <summary>
+    /// Shaders the folder held before the install are the user's, not leftovers; they used to keep
+    /// the restore from ever completing.
+    /// </summary>
+    [Fact]
+    public async Task Restore_keeps_the_users_own_shaders_and_completes()
+    {
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(At("reshade-shaders/Shaders")).FullName, "Mine.fx"), "the user's shader");
+        Assert.True((await _service.InstallAsync(_game, _exe, null!, default, new Dlss5InstallOptions(GraphicsApi.Direct3D11))).IsSuccess);
+
+        var restore = await _service.RestoreAsync(_game, null!, default);
+        Assert.Empty(restore.Value!.FileRestore.Leftovers);
+        Assert.True(File.Exists(At("reshade-shaders/Shaders/Mine.fx")));
+        Assert.Equal(DeploymentState.NotDeployed, (await _service.InspectAsync(_game, _exe, default, GraphicsApi.Direct3D11)).Value!.FileState);
+    }
+
     [Fact]
     public async Task Vulkan_installs_through_the_setup()
     {
