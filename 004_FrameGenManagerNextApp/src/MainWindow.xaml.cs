@@ -357,20 +357,26 @@ public partial class MainWindow
         {
             return;
         }
-        // This is null before initialization finishes and after a failed initialization.
-        var core = Browser.CoreWebView2;
-        if (core is null)
-        {
-            return;
-        }
-
         try
         {
+            // This is null before initialization finishes and after a failed initialization; it
+            // throws once the fallback screen has disposed the browser.
+            var core = Browser.CoreWebView2;
+            if (core is null)
+            {
+                return;
+            }
+
             // Minimizing leaves the control visible, and a visible browser cannot be suspended, so
             // it is hidden first; ResumeBrowser shows it again.
             Browser.Visibility = Visibility.Hidden;
             // A false result leaves _suspended unset, so the next hide tries again.
             _suspended = await core.TrySuspendAsync();
+            // A show that came while the suspend ran found nothing to resume, so it resumes here.
+            if (_suspended && IsVisible && WindowState != WindowState.Minimized)
+            {
+                ResumeBrowser();
+            }
         }
         catch (Exception exception) when (exception is InvalidOperationException
             or NotSupportedException

@@ -78,11 +78,12 @@ public static class Program
         {
             var paths = AppPaths.CreateDefault();
             Directory.CreateDirectory(paths.LogsDirectory);
-            logPath = Path.Combine(paths.LogsDirectory, "startup-failure.log");
+            var path = Path.Combine(paths.LogsDirectory, "startup-failure.log");
             // Appends, so records of earlier failed starts are kept.
             File.AppendAllText(
-                logPath,
+                path,
                 $"{DateTimeOffset.Now:O} {RuntimeInformation.OSDescription} {RuntimeInformation.ProcessArchitecture}{Environment.NewLine}{exception}{Environment.NewLine}{Environment.NewLine}");
+            logPath = path;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
