@@ -65,12 +65,12 @@ public static class GraphicsApiClassifier
     /// while "dx12fix" matches nothing. Also used for the directory name. When several tokens are
     /// present the earlier check wins, so "vk_dx12" gives Direct3D12.
     /// </summary>
-    private static GraphicsApi FromName(string? exeName)
+    private static GraphicsApi FromName(string? name)
     {
-        if (string.IsNullOrWhiteSpace(exeName))
+        if (string.IsNullOrWhiteSpace(name))
             return GraphicsApi.Unknown;
 
-        var tokens = exeName.ToLowerInvariant()
+        var tokens = name.ToLowerInvariant()
             .Split(['.', '-', '_', ' '], StringSplitOptions.RemoveEmptyEntries);
         var set = new HashSet<string>(tokens, StringComparer.Ordinal);
 
