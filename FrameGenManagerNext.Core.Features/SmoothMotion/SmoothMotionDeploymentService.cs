@@ -87,7 +87,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         // still reports it so the caller can decide.
         if (SmoothMotionGameRules.HasAntiCheat(targetDirectory))
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((Microsoft.Extensions.Logging.ILogger)_logger, "Smooth Motion proceeding with anti-cheat present game={Game} target={Target}", game, targetDirectory);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Smooth Motion proceeding with anti-cheat present game={Game} target={Target}", game, targetDirectory);
         }
 
         // A frame-generation manifest counts as a conflict unless it is Restored or RolledBack. A
@@ -115,7 +115,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         var setting = await _nvapi.SetAsync(game, targetDirectory, exePath, true, cancellationToken).ConfigureAwait(false);
         if (!setting.Ok)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_logger, "Smooth Motion NVAPI write failed; rolling back component files and setting: {Message}", setting.Message);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Smooth Motion NVAPI write failed; rolling back component files and setting: {Message}", setting.Message);
             // The rollback uses CancellationToken.None so that cancelling cannot leave the files
             // deployed while the setting stays off, nor a setting written while the files are gone.
             // The results of both restores are ignored, and the NVAPI error is what gets reported.
@@ -181,7 +181,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
             && sm.Error.Code != ErrorCode.NothingToUninstall;
         if (cleanFailed)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_logger, "Could not clean unrecorded Smooth Motion components: {Code} {Reason}", sm.Error!.Code, sm.Error.Diagnostic);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Could not clean unrecorded Smooth Motion components: {Code} {Reason}", sm.Error!.Code, sm.Error.Diagnostic);
         }
     }
 
