@@ -173,15 +173,15 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         // When neither pack is found or neither lists a hashed file, there is nothing to match, so
         // the engine is not called.
         if (candidates.Count == 0) { return; }
-        var sm = await _engine.CleanAsync(FamilyId, targetDirectory, candidates, Array.Empty<string>(), null, null, cancellationToken).ConfigureAwait(false);
+        var cleanup = await _engine.CleanAsync(FamilyId, targetDirectory, candidates, Array.Empty<string>(), null, null, cancellationToken).ConfigureAwait(false);
         // A conflict or nothing being removed is an expected outcome here. Other errors are only
         // logged because the disable itself has already succeeded.
-        var cleanFailed = sm.IsFailure
-            && sm.Error!.Code != ErrorCode.Conflict
-            && sm.Error.Code != ErrorCode.NothingToUninstall;
+        var cleanFailed = cleanup.IsFailure
+            && cleanup.Error!.Code != ErrorCode.Conflict
+            && cleanup.Error.Code != ErrorCode.NothingToUninstall;
         if (cleanFailed)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Could not clean unrecorded Smooth Motion components: {Code} {Reason}", sm.Error!.Code, sm.Error.Diagnostic);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Could not clean unrecorded Smooth Motion components: {Code} {Reason}", cleanup.Error!.Code, cleanup.Error.Diagnostic);
         }
     }
 
