@@ -1153,7 +1153,7 @@ public sealed class Dlss5DeploymentService(
 
         progress?.Report(new DeploymentProgress("uninstalling", "ReShade files", 0, 1));
         DeleteCoreFiles(target, removed, notes);
-        DeleteGatheringFiles(target, removed, notes);
+        DeleteLeftoverFiles(target, removed, notes);
         DeleteKnownExtras(target, removed, notes);
         DeleteLegacyFiles(target, inventory, removed, notes);
         DeleteKnownShaders(target, removed, notes);
@@ -1232,7 +1232,7 @@ public sealed class Dlss5DeploymentService(
         }
     }
 
-    private static void DeleteGatheringFiles(string target, List<string> removed, List<string> notes)
+    private static void DeleteLeftoverFiles(string target, List<string> removed, List<string> notes)
     {
         foreach (string name in EnumerateLeftoverNames(target))
         {
