@@ -162,10 +162,10 @@ public sealed class Dlss5DeploymentService(
 
         // A missing or blank "arguments" entry falls back to the default template with its "{api}"
         // placeholder.
-        string arg = arguments.TryGetValue("arguments", out string? value) && !string.IsNullOrWhiteSpace(value)
+        string argumentsTemplate = arguments.TryGetValue("arguments", out string? value) && !string.IsNullOrWhiteSpace(value)
             ? value
             : DefaultInstallerArguments;
-        return Result<InstallerInfo>.Ok(new InstallerInfo(path.Value, arg));
+        return Result<InstallerInfo>.Ok(new InstallerInfo(path.Value, argumentsTemplate));
     }
 
     public async Task<Result<Dlss5Report>> InstallAsync(
