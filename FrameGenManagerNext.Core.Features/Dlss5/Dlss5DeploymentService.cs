@@ -686,7 +686,7 @@ public sealed class Dlss5DeploymentService(
             return Result<Dlss5Inspection>.Fail(api.Error);
         }
 
-        // A folder with no trace of the pack reports NotInstalled before plan building, so a
+        // A folder with no trace of the pack reports NotDeployed before plan building, so a
         // missing or corrupt pack does not turn a clean folder into an error.
         if (await IsEmptyDlss5TargetAsync(targetDirectory, cancellationToken))
         {
