@@ -162,10 +162,10 @@ public sealed class Dlss5DeploymentService(
 
         // A missing or blank "arguments" entry falls back to the default template with its "{api}"
         // placeholder.
-        string arg = arguments.TryGetValue("arguments", out string? value) && !string.IsNullOrWhiteSpace(value)
+        string argumentsTemplate = arguments.TryGetValue("arguments", out string? value) && !string.IsNullOrWhiteSpace(value)
             ? value
             : DefaultInstallerArguments;
-        return Result<InstallerInfo>.Ok(new InstallerInfo(path.Value, arg));
+        return Result<InstallerInfo>.Ok(new InstallerInfo(path.Value, argumentsTemplate));
     }
 
     public async Task<Result<Dlss5Report>> InstallAsync(
@@ -686,7 +686,7 @@ public sealed class Dlss5DeploymentService(
             return Result<Dlss5Inspection>.Fail(api.Error);
         }
 
-        // A folder with no trace of the pack reports NotInstalled before plan building, so a
+        // A folder with no trace of the pack reports NotDeployed before plan building, so a
         // missing or corrupt pack does not turn a clean folder into an error.
         if (await IsEmptyDlss5TargetAsync(targetDirectory, cancellationToken))
         {
@@ -1153,7 +1153,7 @@ public sealed class Dlss5DeploymentService(
 
         progress?.Report(new DeploymentProgress("uninstalling", "ReShade files", 0, 1));
         DeleteCoreFiles(target, removed, notes);
-        DeleteGatheringFiles(target, removed, notes);
+        DeleteLeftoverFiles(target, removed, notes);
         DeleteKnownExtras(target, removed, notes);
         DeleteLegacyFiles(target, inventory, removed, notes);
         DeleteKnownShaders(target, removed, notes);
@@ -1232,7 +1232,7 @@ public sealed class Dlss5DeploymentService(
         }
     }
 
-    private static void DeleteGatheringFiles(string target, List<string> removed, List<string> notes)
+    private static void DeleteLeftoverFiles(string target, List<string> removed, List<string> notes)
     {
         foreach (string name in EnumerateLeftoverNames(target))
         {
