@@ -83,8 +83,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                 if (path.IsFailure)
                 {
                     warnings.Add("Invalid recorded path: " + record.RelativePath);
-                    int conflicts1 = conflicts;
-                    conflicts = conflicts1 + 1;
+                    conflicts++;
                     conflictedFiles.Add(record.RelativePath);
                     continue;
                 }
@@ -100,8 +99,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                     }
                     catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                     {
-                        int conflicts2 = conflicts;
-                        conflicts = conflicts2 + 1;
+                        conflicts++;
                         conflictedPaths.Add(path.Value!);
                         conflictedFiles.Add(record.RelativePath);
                         warnings.Add("Could not read " + record.RelativePath + ": " + ex.Message);
@@ -125,8 +123,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                             }
                             if (string.Equals(hash, backupHash2, StringComparison.OrdinalIgnoreCase))
                             {
-                                int restored2 = restored;
-                                restored = restored2 + 1;
+                                restored++;
                                 continue;
                             }
                         }
@@ -138,13 +135,11 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                             {
                                 if (TryFileAction(() => File.Copy(backupPath, path.Value!, overwrite: true), record.RelativePath, warnings))
                                 {
-                                    int restored4 = restored;
-                                    restored = restored4 + 1;
+                                    restored++;
                                 }
                                 else
                                 {
-                                    int conflicts3 = conflicts;
-                                    conflicts = conflicts3 + 1;
+                                    conflicts++;
                                     conflictedPaths.Add(path.Value!);
                                     conflictedFiles.Add(record.RelativePath);
                                 }
@@ -153,14 +148,12 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                             {
                                 if (TryFileAction(() => File.Delete(path.Value!), record.RelativePath, warnings))
                                 {
-                                    int removed2 = removed;
-                                    removed = removed2 + 1;
+                                    removed++;
                                     warnings.Add("Original backup is missing; deleted " + record.RelativePath + ".");
                                 }
                                 else
                                 {
-                                    int conflicts4 = conflicts;
-                                    conflicts = conflicts4 + 1;
+                                    conflicts++;
                                     conflictedPaths.Add(path.Value!);
                                     conflictedFiles.Add(record.RelativePath);
                                 }
@@ -168,21 +161,18 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
 
                             else if (TryFileAction(() => File.Delete(path.Value!), record.RelativePath, warnings))
                             {
-                                int removed4 = removed;
-                                removed = removed4 + 1;
+                                removed++;
                             }
                             else
                             {
-                                int conflicts5 = conflicts;
-                                conflicts = conflicts5 + 1;
+                                conflicts++;
                                 conflictedPaths.Add(path.Value!);
                                 conflictedFiles.Add(record.RelativePath);
                             }
                         }
                         else
                         {
-                            int conflicts6 = conflicts;
-                            conflicts = conflicts6 + 1;
+                            conflicts++;
                             conflictedPaths.Add(path.Value!);
                             conflictedFiles.Add(record.RelativePath);
                             warnings.Add("Modified file left in place: " + record.RelativePath);
@@ -197,21 +187,18 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                         {
                             if (TryFileAction(() => File.Copy(backupPath, path.Value!, overwrite: true), record.RelativePath, warnings))
                             {
-                                int restored3 = restored;
-                                restored = restored3 + 1;
+                                restored++;
                             }
                             else
                             {
-                                int conflicts7 = conflicts;
-                                conflicts = conflicts7 + 1;
+                                conflicts++;
                                 conflictedPaths.Add(path.Value!);
                                 conflictedFiles.Add(record.RelativePath);
                             }
                         }
                         else
                         {
-                            int conflicts8 = conflicts;
-                            conflicts = conflicts8 + 1;
+                            conflicts++;
                             conflictedPaths.Add(path.Value!);
                             conflictedFiles.Add(record.RelativePath);
                             warnings.Add("Original backup is missing: " + record.RelativePath);
@@ -219,13 +206,11 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                     }
                     else if (TryFileAction(() => File.Delete(path.Value!), record.RelativePath, warnings))
                     {
-                        int removed3 = removed;
-                        removed = removed3 + 1;
+                        removed++;
                     }
                     else
                     {
-                        int conflicts9 = conflicts;
-                        conflicts = conflicts9 + 1;
+                        conflicts++;
                         conflictedPaths.Add(path.Value!);
                         conflictedFiles.Add(record.RelativePath);
                     }
@@ -244,13 +229,11 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                             File.Copy(backupPath, path.Value!, overwrite: true);
                         }, record.RelativePath, warnings))
                         {
-                            int restored5 = restored;
-                            restored = restored5 + 1;
+                            restored++;
                         }
                         else
                         {
-                            int conflicts10 = conflicts;
-                            conflicts = conflicts10 + 1;
+                            conflicts++;
                             conflictedPaths.Add(path.Value!);
                             conflictedFiles.Add(record.RelativePath);
                         }
