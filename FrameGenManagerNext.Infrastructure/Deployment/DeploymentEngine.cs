@@ -112,16 +112,16 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
                         if (record.ExistedBefore && backupPath is string backupSource && File.Exists(backupSource))
                         {
                             // An unreadable backup cannot match, so the file is handled as changed below.
-                            string? backupHash2;
+                            string? backupHash;
                             try
                             {
-                                backupHash2 = await HashFileAsync(backupSource, cancellationToken);
+                                backupHash = await HashFileAsync(backupSource, cancellationToken);
                             }
                             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                             {
-                                backupHash2 = null;
+                                backupHash = null;
                             }
-                            if (string.Equals(hash, backupHash2, StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(hash, backupHash, StringComparison.OrdinalIgnoreCase))
                             {
                                 restored++;
                                 continue;
@@ -265,8 +265,8 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             // The manifest is marked Restored only if every file was handled and no unknown files
             // remain; otherwise Partial, so a later restore can retry.
             DeploymentManifestState finalState = ((conflicts == 0 && leftovers.Count == 0) ? DeploymentManifestState.Restored : DeploymentManifestState.Partial);
-            DeploymentManifest rolledBack = CreateManifest(manifest, targetResult.Value!, finalState);
-            await _backups.SaveManifestAsync(rolledBack, cancellationToken);
+            DeploymentManifest finalManifest = CreateManifest(manifest, targetResult.Value!, finalState);
+            await _backups.SaveManifestAsync(finalManifest, cancellationToken);
             progress?.Report(new DeploymentProgress("done", string.Empty, manifest.Files.Count, manifest.Files.Count));
             return Result<RestoreReport>.Ok(new RestoreReport(
                 RestoredFiles: restored,
