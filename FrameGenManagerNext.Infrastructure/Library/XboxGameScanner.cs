@@ -13,7 +13,7 @@ public sealed partial class XboxGameScanner : IGameScanner
     /// Caps the folders examined per root, not the games found; folders past the first 200 in
     /// enumeration order are never checked.
     /// </summary>
-    private const int MaxGames = 200;
+    private const int MaxDirectoriesPerRoot = 200;
     private static readonly string[] Markers = ["MicrosoftGame.config", "AppxManifest.xml"];
 
     private readonly ILogger<XboxGameScanner> _logger;
@@ -64,7 +64,7 @@ public sealed partial class XboxGameScanner : IGameScanner
         IEnumerable<string> directories;
         try
         {
-            directories = Directory.EnumerateDirectories(root).Take(MaxGames).ToList();
+            directories = Directory.EnumerateDirectories(root).Take(MaxDirectoriesPerRoot).ToList();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
