@@ -19,8 +19,8 @@ public static class PeImportReader
             using var stream = File.OpenRead(exePath);
             using var reader = new PEReader(stream, PEStreamOptions.LeaveOpen);
             var headers = reader.PEHeaders;
-            var directory = headers.PEHeader;
-            if (directory is null)
+            var peHeader = headers.PEHeader;
+            if (peHeader is null)
             {
                 return Array.Empty<string>();
             }
@@ -30,8 +30,8 @@ public static class PeImportReader
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Each import descriptor is 20 bytes with the name RVA at offset 12; each delay-import
             // descriptor is 32 bytes with the name RVA at offset 4.
-            ReadDescriptors(stream, headers, directory.ImportTableDirectory, descriptorSize: 20, nameFieldOffset: 12, names);
-            ReadDescriptors(stream, headers, directory.DelayImportTableDirectory, descriptorSize: 32, nameFieldOffset: 4, names);
+            ReadDescriptors(stream, headers, peHeader.ImportTableDirectory, descriptorSize: 20, nameFieldOffset: 12, names);
+            ReadDescriptors(stream, headers, peHeader.DelayImportTableDirectory, descriptorSize: 32, nameFieldOffset: 4, names);
             return names.ToList();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or BadImageFormatException or ArgumentException)
