@@ -13,7 +13,7 @@ namespace FrameGenManagerNext.Infrastructure.SmoothMotion;
 /// </summary>
 public sealed class NvApiSmoothMotion : INvApiSmoothMotion
 {
-    private const uint SmoothMotionSettingId = 2966652096u;
+    private const uint SmoothMotionSettingId = NvApiNative.SmoothMotionSettingId;
 
     private readonly SmProfileStore _store;
     private readonly ILogger<NvApiSmoothMotion> _logger;
@@ -108,11 +108,11 @@ public sealed class NvApiSmoothMotion : INvApiSmoothMotion
             var rawValue = session.ReadSetting(profileHandle.Value, SmoothMotionSettingId);
             // Any non-zero raw value reads as enabled. An absent setting gives null, meaning
             // unknown rather than off.
-            var initialState = rawValue.HasValue ? rawValue.Value != 0 : (bool?)null;
+            var enabled = rawValue.HasValue ? rawValue.Value != 0 : (bool?)null;
             // Ordinal prefix match; it must stay identical to the prefix used when the dedicated
             // profile is created.
             bool managed = profileName.StartsWith("FrameGen Manager - ", StringComparison.Ordinal);
-            return new SmoothMotionSettingState(initialState, profileName, managed, null);
+            return new SmoothMotionSettingState(enabled, profileName, managed, null);
         }
         catch (Exception ex) when (ex is NvApiException or InvalidOperationException)
         {
