@@ -396,7 +396,7 @@ internal sealed class NvApiSession : IDisposable
 
     private static void InitializeApplicationSlots(nint buffer, int slots, int slotSize)
     {
-        var slotHeader = slotSize | (4 << 16);
+        var slotHeader = slotSize | (NvApiNative.ApplicationVersion << 16);
         for (var i = 0; i < slots; i++)
         {
             Marshal.WriteInt32(buffer, i * slotSize, slotHeader);
