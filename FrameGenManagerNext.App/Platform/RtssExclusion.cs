@@ -56,15 +56,15 @@ internal static class RtssExclusion
     private static string? FindRtssRoot()
     {
         // The 32-bit folder is checked first; the first folder holding RTSS.exe wins.
-        foreach (var pf in new[]
+        foreach (var programFiles in new[]
                  {
                      Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
                      Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)
                  })
         {
-            if (string.IsNullOrWhiteSpace(pf))
+            if (string.IsNullOrWhiteSpace(programFiles))
                 continue;
-            var root = Path.Combine(pf, "RivaTuner Statistics Server");
+            var root = Path.Combine(programFiles, "RivaTuner Statistics Server");
             if (File.Exists(Path.Combine(root, "RTSS.exe")))
                 return root;
         }
