@@ -217,7 +217,7 @@ public sealed partial class DeploymentEngine
     /// </summary>
     public async Task<Result<RestoreReport>> CleanAsync(string familyId, string targetDirectory, IReadOnlyList<CleanupCandidate> candidates, IReadOnlyList<string> ownedDirectories, string? iniRelativePath, IProgress<DeploymentProgress>? progress, CancellationToken cancellationToken)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(familyId, "familyId");
+        ArgumentException.ThrowIfNullOrWhiteSpace(familyId);
         ArgumentNullException.ThrowIfNull(candidates);
         Result<string> targetResult = ValidateTarget(targetDirectory);
         if (targetResult.IsFailure)

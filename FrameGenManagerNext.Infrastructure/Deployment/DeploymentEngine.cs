@@ -20,9 +20,9 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
 
     private readonly BackupStore _backups;
 
-    private readonly Microsoft.Extensions.Logging.ILogger<DeploymentEngine> _logger;
+    private readonly ILogger<DeploymentEngine> _logger;
 
-    public DeploymentEngine(AppPaths paths, BackupStore backups, Microsoft.Extensions.Logging.ILogger<DeploymentEngine> logger)
+    public DeploymentEngine(AppPaths paths, BackupStore backups, ILogger<DeploymentEngine> logger)
     {
         _paths = paths;
         _backups = backups;
@@ -31,7 +31,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
 
     public async Task<Result<RestoreReport>> RestoreAsync(string familyId, string targetDirectory, IProgress<DeploymentProgress>? progress, CancellationToken cancellationToken, IReadOnlyList<string>? ownedDirectories = null, bool force = false)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(familyId, "familyId");
+        ArgumentException.ThrowIfNullOrWhiteSpace(familyId);
         Result<string> targetResult = ValidateTarget(targetDirectory);
         if (targetResult.IsFailure)
         {
@@ -43,7 +43,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
         TargetLock? targetLock = TargetLock.TryAcquire(lockDirectory, familyId, targetResult.Value!);
         if (targetLock is null)
         {
-            return Result<RestoreReport>.Fail(AppError.Create(ErrorCode.FileLocked, new ValueTuple<string, string>("target", targetResult.Value!), new ValueTuple<string, string>("reason", "another operation is already running")));
+            return Result<RestoreReport>.Fail(AppError.Create(ErrorCode.FileLocked, ("target", targetResult.Value!), ("reason", "another operation is already running")));
         }
 
         // The per-target lock is held for the whole restore so a concurrent operation cannot
@@ -53,7 +53,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             DeploymentManifest? manifest = await _backups.LoadManifestAsync(familyId, targetResult.Value!, cancellationToken);
             if (manifest is null)
             {
-                return Result<RestoreReport>.Fail(AppError.Create(ErrorCode.ManifestMissing, new ValueTuple<string, string>("target", targetResult.Value!)));
+                return Result<RestoreReport>.Fail(AppError.Create(ErrorCode.ManifestMissing, ("target", targetResult.Value!)));
             }
             // A second restore is a no-op that succeeds with zero counts and a warning instead of
             // failing.
@@ -302,7 +302,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
     /// </summary>
     public Task<Result> DiscardBackupAsync(string familyId, string targetDirectory, CancellationToken cancellationToken)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(familyId, "familyId");
+        ArgumentException.ThrowIfNullOrWhiteSpace(familyId);
         cancellationToken.ThrowIfCancellationRequested();
         Result<string> targetResult = ValidateTarget(targetDirectory);
         if (targetResult.IsFailure)
@@ -330,7 +330,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
 
     public async Task<IReadOnlyDictionary<string, string>?> LoadOptionsAsync(string familyId, string targetDirectory, CancellationToken cancellationToken)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(familyId, "familyId");
+        ArgumentException.ThrowIfNullOrWhiteSpace(familyId);
         Result<string> targetResult = ValidateTarget(targetDirectory);
         if (targetResult.IsFailure)
         {
@@ -349,7 +349,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
 
     public Task<DeploymentManifest?> LoadManifestAsync(string familyId, string targetDirectory, CancellationToken cancellationToken)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(familyId, "familyId");
+        ArgumentException.ThrowIfNullOrWhiteSpace(familyId);
         Result<string> targetResult = ValidateTarget(targetDirectory);
         if (targetResult.IsFailure)
         {
@@ -397,13 +397,13 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
     /// Builds a new manifest from a plan, stamped with the current UTC time and a copied,
     /// ordinal-keyed options map.
     /// </summary>
-    private static FrameGenManagerNext.Domain.Deployment.DeploymentManifest CreateManifest(
-        FrameGenManagerNext.Domain.Deployment.DeploymentPlan plan,
+    private static DeploymentManifest CreateManifest(
+        DeploymentPlan plan,
         string targetDirectory,
-        FrameGenManagerNext.Domain.Deployment.DeploymentManifestState state,
-        IReadOnlyList<FrameGenManagerNext.Domain.Deployment.DeployedFileRecord> files)
+        DeploymentManifestState state,
+        IReadOnlyList<DeployedFileRecord> files)
     {
-        return new FrameGenManagerNext.Domain.Deployment.DeploymentManifest
+        return new DeploymentManifest
         {
             FamilyId = plan.FamilyId,
             PackId = plan.PackId,
@@ -420,12 +420,12 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
     /// Copies an existing manifest with a new state, keeping its creation time and sharing its file
     /// list and options.
     /// </summary>
-    private static FrameGenManagerNext.Domain.Deployment.DeploymentManifest CreateManifest(
-        FrameGenManagerNext.Domain.Deployment.DeploymentManifest manifest,
+    private static DeploymentManifest CreateManifest(
+        DeploymentManifest manifest,
         string targetDirectory,
-        FrameGenManagerNext.Domain.Deployment.DeploymentManifestState state)
+        DeploymentManifestState state)
     {
-        return new FrameGenManagerNext.Domain.Deployment.DeploymentManifest
+        return new DeploymentManifest
         {
             FamilyId = manifest.FamilyId,
             PackId = manifest.PackId,
@@ -442,9 +442,9 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
     /// Undoes written files in reverse order, restoring a backup where one exists and otherwise
     /// deleting; failures are logged and the rest continue.
     /// </summary>
-    private async Task RollbackAsync(IReadOnlyList<FrameGenManagerNext.Domain.Deployment.DeployedFileRecord> written, string targetDirectory, string backupDirectory)
+    private async Task RollbackAsync(IReadOnlyList<DeployedFileRecord> written, string targetDirectory, string backupDirectory)
     {
-        foreach (FrameGenManagerNext.Domain.Deployment.DeployedFileRecord file in written.Reverse())
+        foreach (DeployedFileRecord file in written.Reverse())
         {
             Result<string> path = GetTargetPath(targetDirectory, file.RelativePath);
             if (path.IsFailure)
@@ -507,9 +507,9 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
     /// Walks up from each recorded file's folder deleting empty folders, stopping at the target
     /// root, the first non-empty folder or any error.
     /// </summary>
-    private static void RemoveEmptyParents(FrameGenManagerNext.Domain.Deployment.DeploymentManifest manifest, string targetDirectory)
+    private static void RemoveEmptyParents(DeploymentManifest manifest, string targetDirectory)
     {
-        foreach (FrameGenManagerNext.Domain.Deployment.DeployedFileRecord file in manifest.Files)
+        foreach (DeployedFileRecord file in manifest.Files)
         {
             Result<string> path = GetTargetPath(targetDirectory, file.RelativePath);
             if (path.IsFailure)
@@ -538,7 +538,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
         }
     }
 
-    private static List<string> CollectLeftovers(FrameGenManagerNext.Domain.Deployment.DeploymentManifest manifest, string targetDirectory)
+    private static List<string> CollectLeftovers(DeploymentManifest manifest, string targetDirectory)
     {
         // Only top-level folders from recorded paths are scanned; a first segment containing a dot
         // is taken to be a file at the root and skipped. Only files written since the manifest was
@@ -612,7 +612,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
         }
         if (SafePath.IsProtectedSystemDirectory(full))
         {
-            return Result<string>.Fail(AppError.Create(ErrorCode.ProtectedPath, new ValueTuple<string, string>("target", full)));
+            return Result<string>.Fail(AppError.Create(ErrorCode.ProtectedPath, ("target", full)));
         }
         return Result<string>.Ok(full);
     }
@@ -640,7 +640,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             // separators collide.
             if (!seen.Add(relative))
             {
-                return Result.Fail(AppError.Create(ErrorCode.Conflict, new ValueTuple<string, string>("path", relative), new ValueTuple<string, string>("reason", "duplicate target path")));
+                return Result.Fail(AppError.Create(ErrorCode.Conflict, ("path", relative), ("reason", "duplicate target path")));
             }
             if (!IsValidSha256(file.Sha256) || file.Size < 0)
             {
@@ -658,13 +658,13 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             {
                 if (!File.Exists(file.SourcePath))
                 {
-                    return Result.Fail(AppError.Create(ErrorCode.AssetMissing, new ValueTuple<string, string>("file", file.SourcePath), new ValueTuple<string, string>("reason", "source file is missing")));
+                    return Result.Fail(AppError.Create(ErrorCode.AssetMissing, ("file", file.SourcePath), ("reason", "source file is missing")));
                 }
                 // Size is checked here cheaply; the hash itself is verified separately against the
                 // planned value.
                 if (new FileInfo(file.SourcePath).Length != file.Size)
                 {
-                    return Result.Fail(AppError.Create(ErrorCode.AssetMissing, new ValueTuple<string, string>("file", file.SourcePath), new ValueTuple<string, string>("reason", "source size does not match the plan")));
+                    return Result.Fail(AppError.Create(ErrorCode.AssetMissing, ("file", file.SourcePath), ("reason", "source size does not match the plan")));
                 }
             }
             else if (file.Content!.Length != file.Size)
@@ -682,7 +682,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
             string sourceHash = await HashFileAsync(file.SourcePath, cancellationToken);
             if (!string.Equals(sourceHash, file.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                return Result.Fail(AppError.Create(ErrorCode.PackHashMismatch, new ValueTuple<string, string>("file", file.SourcePath)));
+                return Result.Fail(AppError.Create(ErrorCode.PackHashMismatch, ("file", file.SourcePath)));
             }
             return Result.Ok();
         }
@@ -711,7 +711,7 @@ public sealed partial class DeploymentEngine : IDeploymentEngine
 
     private static AppError MapIoError(Exception exception, string targetDirectory)
     {
-        return AppError.Create((exception is UnauthorizedAccessException) ? ErrorCode.AccessDenied : ErrorCode.FileLocked, new ValueTuple<string, string>("target", targetDirectory), new ValueTuple<string, string>("reason", exception.Message));
+        return AppError.Create((exception is UnauthorizedAccessException) ? ErrorCode.AccessDenied : ErrorCode.FileLocked, ("target", targetDirectory), ("reason", exception.Message));
     }
 
     private static string? NormalizeRelative(string? relativePath)
