@@ -7,12 +7,14 @@ using System.Threading.Tasks;
 using FrameGenManagerNext.Core.Features.Deployment;
 using FrameGenManagerNext.Core.Features.Gpu;
 using FrameGenManagerNext.Core.Features.Packs;
+using FrameGenManagerNext.Domain;
 using FrameGenManagerNext.Domain.Deployment;
 using FrameGenManagerNext.Domain.Errors;
 using FrameGenManagerNext.Domain.Gpu;
 using FrameGenManagerNext.Domain.Packs;
 using FrameGenManagerNext.Domain.Results;
 using FrameGenManagerNext.Domain.Safety;
+using Microsoft.Extensions.Logging;
 
 namespace FrameGenManagerNext.Core.Features.SmoothMotion;
 
@@ -34,10 +36,10 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
     private readonly IPackRepository _packs;
     private readonly IDeploymentEngine _engine;
     private readonly INvApiSmoothMotion _nvapi;
-    private readonly Microsoft.Extensions.Logging.ILogger<SmoothMotionDeploymentService> _logger;
+    private readonly ILogger<SmoothMotionDeploymentService> _logger;
 
     public SmoothMotionDeploymentService(IGpuService gpuService, IPackRepository packs, IDeploymentEngine engine,
-        INvApiSmoothMotion nvapi, Microsoft.Extensions.Logging.ILogger<SmoothMotionDeploymentService> logger)
+        INvApiSmoothMotion nvapi, ILogger<SmoothMotionDeploymentService> logger)
     {
         _gpuService = gpuService;
         _packs = packs;
@@ -87,7 +89,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         // still reports it so the caller can decide.
         if (SmoothMotionGameRules.HasAntiCheat(targetDirectory))
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Smooth Motion proceeding with anti-cheat present game={Game} target={Target}", game, targetDirectory);
+            _logger.LogInformation("Smooth Motion proceeding with anti-cheat present game={Game} target={Target}", game, targetDirectory);
         }
 
         // A frame-generation manifest counts as a conflict unless it is Restored or RolledBack. A
@@ -115,7 +117,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         var setting = await _nvapi.SetAsync(game, targetDirectory, exePath, true, cancellationToken).ConfigureAwait(false);
         if (!setting.Ok)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Smooth Motion NVAPI write failed; rolling back component files and setting: {Message}", setting.Message);
+            _logger.LogWarning("Smooth Motion NVAPI write failed; rolling back component files and setting: {Message}", setting.Message);
             // The rollback uses CancellationToken.None so that cancelling cannot leave the files
             // deployed while the setting stays off, nor a setting written while the files are gone.
             // The results of both restores are ignored, and the NVAPI error is what gets reported.
@@ -159,7 +161,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
     /// </summary>
     private async Task CleanUnrecordedComponentsAsync(string targetDirectory, CancellationToken cancellationToken)
     {
-        var candidates = new System.Collections.Generic.List<CleanupCandidate>();
+        var candidates = new List<CleanupCandidate>();
         foreach (var packId in new[] {Rtx30PackId, Rtx20PackId})
         {
             var location = await _packs.FindAsync(packId, cancellationToken).ConfigureAwait(false);
@@ -181,7 +183,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
             && cleanup.Error.Code != ErrorCode.NothingToUninstall;
         if (cleanFailed)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Could not clean unrecorded Smooth Motion components: {Code} {Reason}", cleanup.Error!.Code, cleanup.Error.Diagnostic);
+            _logger.LogWarning("Could not clean unrecorded Smooth Motion components: {Code} {Reason}", cleanup.Error!.Code, cleanup.Error.Diagnostic);
         }
     }
 
@@ -256,7 +258,7 @@ public sealed class SmoothMotionDeploymentService : ISmoothMotionDeploymentServi
         {
             return Result<DeploymentPlan>.Fail(AppError.Create(ErrorCode.PackNotFound, ("pack", packId!)));
         }
-        var validation = AssetPackValidator.ValidateSchema(location.Pack, FrameGenManagerNext.Domain.AppInfo.Version);
+        var validation = AssetPackValidator.ValidateSchema(location.Pack, AppInfo.Version);
         if (!validation.IsValid)
         {
             var reason = string.Join("; ", validation.Errors.Select(error => $"{error.Code} {error.Path}: {error.Message}"));
