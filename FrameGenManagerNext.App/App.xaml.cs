@@ -11,8 +11,8 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Interop;
 using FrameGenManagerNext.App.Web;
-
 using FrameGenManagerNext.App.Localization;
+
 namespace FrameGenManagerNext.App;
 
 public partial class App : Application
@@ -99,7 +99,7 @@ public partial class App : Application
         }
         catch (Exception exception)
         {
-        Log.Fatal(exception, "Application host failed to start");
+            Log.Fatal(exception, "Application host failed to start");
             MessageBox.Show(
                 "FrameGen Manager-Next failed to start.\n\n" + exception.Message,
                 "FrameGen Manager-Next",
