@@ -111,7 +111,7 @@ public sealed class NvApiSmoothMotion : INvApiSmoothMotion
             var enabled = rawValue.HasValue ? rawValue.Value != 0 : (bool?)null;
             // Ordinal prefix match; it must stay identical to the prefix used when the dedicated
             // profile is created.
-            bool managed = profileName.StartsWith("FrameGen Manager - ", StringComparison.Ordinal);
+            bool managed = profileName.StartsWith(NvApiNative.ProfilePrefix, StringComparison.Ordinal);
             return new SmoothMotionSettingState(enabled, profileName, managed, null);
         }
         catch (Exception ex) when (ex is NvApiException or InvalidOperationException)
@@ -153,7 +153,7 @@ public sealed class NvApiSmoothMotion : INvApiSmoothMotion
                     var recorded = existing?.AllTargets().FirstOrDefault(entry => string.Equals(entry.Profile, target.Name, StringComparison.Ordinal));
                     if (recorded is not null) return recorded;
                     var current = session.ReadSetting(target.Profile, SmoothMotionSettingId);
-                    return new SmProfileTarget(target.Name, target.Name.StartsWith("FrameGen Manager - ", StringComparison.Ordinal), current.HasValue, current);
+                    return new SmProfileTarget(target.Name, target.Name.StartsWith(NvApiNative.ProfilePrefix, StringComparison.Ordinal), current.HasValue, current);
                 }).ToList();
                 // The first target's values are duplicated into the record's top-level fields as
                 // well as the full Targets list, and restore falls back to the top-level Profile
@@ -219,7 +219,7 @@ public sealed class NvApiSmoothMotion : INvApiSmoothMotion
         }
 
         // Last resort only: create a Manager-dedicated profile. Never mutate base Global Profile.
-        var dedicatedName = "FrameGen Manager - " + game;
+        var dedicatedName = NvApiNative.ProfilePrefix + game;
         var dedicated = session.FindProfile(dedicatedName);
         // A found profile that is the base profile is never reused; a new one is created instead.
         if (dedicated is null || session.IsBaseProfile(dedicated.Value))
